@@ -1,0 +1,13 @@
+namespace CyroTix
+{
+    /// <summary>
+    /// Card identity is the Ability below; everything else comes from GrimdarkCard.
+    /// </summary>
+    public sealed class CardEmperorsBlessing : GrimdarkCard
+    {
+        /// <summary>
+        /// Binds this card to EmperorsBlessing; no other members are overridden here.
+        /// </summary>
+        internal override Ability Ability => Ability.EmperorsBlessing;
+    }
+}

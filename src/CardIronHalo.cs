@@ -1,0 +1,13 @@
+namespace CyroTix
+{
+    /// <summary>
+    /// Card identity is the Ability below; everything else comes from GrimdarkCard.
+    /// </summary>
+    public sealed class CardIronHalo : GrimdarkCard
+    {
+        /// <summary>
+        /// Binds this card to IronHalo; no other members are overridden here.
+        /// </summary>
+        internal override Ability Ability => Ability.IronHalo;
+    }
+}
