@@ -1,0 +1,399 @@
+// Stand-in for the game's own types (Assembly-CSharp): players, their character data, health,
+// guns, ammo, blocking, cards and card choice, projectiles and the menus the plug-in touches.
+// Plain working behaviour: a stat set is a stat kept, damage lowers health, a shot spawns a
+// projectile that moves and hits. Methods that the plug-in's Harmony patches target are
+// [MethodImpl(MethodImplOptions.NoInlining)] so the patches take.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnboundLib.Cards;
+using UnityEngine;
+
+public class Player : MonoBehaviour
+{
+    public CharacterData data;
+    public int playerID, teamID;
+    public Action<Player> collideWithPlayerAction;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FullReset()
+    {
+        data.currentCards.Clear(); data.maxHealth = 100f; data.health = 100f; data.dead = false;
+        data.stats.ResetStats(); data.weaponHandler.gun.ResetStats(); data.block.ResetStats();
+    }
+    public void AssignPlayerID(int id) => playerID = id;
+    public void AssignTeamID(int id) => teamID = id;
+}
+
+public class PlayerManager : MonoBehaviour
+{
+    public static PlayerManager instance;
+    public List<Player> players = new List<Player>();
+    public Action<Player> PlayerJoinedAction;
+    void Awake() { instance = this; }
+    public Player GetOtherPlayer(Player p) => players.FirstOrDefault(o => o && o.teamID != p.teamID);
+    public Player GetClosestPlayer(Vector2 position, bool needVision = false) => players.Where(p => p && !p.data.dead).OrderBy(p => Vector2.Distance(p.transform.position, position)).FirstOrDefault();
+    public Player GetPlayerWithID(int id) => players.FirstOrDefault(p => p && p.playerID == id);
+    public Player GetPlayerWithActorID(int actor) => players.FirstOrDefault(p => p && p.data.view.OwnerActorNr == actor);
+    public void RemovePlayer(Player p) => players.Remove(p);
+    /// <summary>Builds a fighter with all its parts, as the game's player prefab has them.</summary>
+    public Player SpawnPlayer(int teamID, int playerID, int actor = 1)
+    {
+        var go = new GameObject("Player_" + playerID) { layer = LayerMask.NameToLayer("Player") };
+        go.transform.position = new Vector3(teamID == 0 ? -10 : 10, 0, 0);
+        go.AddComponent<PhotonView>().OwnerActorNr = actor;
+        go.AddComponent<CircleCollider2D>().radius = 0.5f;
+        var player = go.AddComponent<Player>(); player.playerID = playerID; player.teamID = teamID;
+        var data = go.AddComponent<CharacterData>(); player.data = data; data.player = player; data.view = go.GetComponent<PhotonView>();
+        data.stats = go.AddComponent<CharacterStatModifiers>(); data.healthHandler = go.AddComponent<HealthHandler>(); data.block = go.AddComponent<Block>();
+        data.input = go.AddComponent<GeneralInput>(); data.playerVel = go.AddComponent<PlayerVelocity>(); data.stunHandler = go.AddComponent<StunHandler>();
+        go.AddComponent<Gravity>(); go.AddComponent<PlayerCollision>(); go.AddComponent<OutOfBoundsHandler>();
+        data.weaponHandler = go.AddComponent<WeaponHandler>();
+        var gunObject = new GameObject("Gun"); gunObject.transform.SetParent(go.transform, false);
+        var gun = gunObject.AddComponent<Gun>(); gun.player = player; data.weaponHandler.gun = gun;
+        gunObject.AddComponent<GunAmmo>();
+        data.playerActions = new PlayerActions();
+        data.isPlaying = true;
+        players.Add(player); PlayerJoinedAction?.Invoke(player);
+        return player;
+    }
+}
+
+public class PlayerActions : InControl.PlayerActionSet
+{
+    public InControl.PlayerAction Fire, Block, Jump;
+    public PlayerActions() { Fire = CreatePlayerAction("Fire"); Block = CreatePlayerAction("Block"); Jump = CreatePlayerAction("Jump"); Fire.AddDefaultBinding(InControl.Key.None); Block.AddDefaultBinding(InControl.Key.Shift); }
+}
+
+public class CharacterData : MonoBehaviour
+{
+    public Player player; public PhotonView view;
+    public float health = 100f, maxHealth = 100f, sinceGrounded, sinceWallGrab, sinceJump;
+    public bool isPlaying, dead, isGrounded = true, isWallGrab;
+    public int currentJumps = 1, jumps = 1;
+    public List<CardInfo> currentCards = new List<CardInfo>();
+    public CharacterStatModifiers stats; public WeaponHandler weaponHandler; public GeneralInput input; public PlayerVelocity playerVel;
+    public HealthHandler healthHandler; public Block block; public PlayerActions playerActions; public StunHandler stunHandler;
+    public Vector3 aimDirection = Vector3.right, hand;
+    public Action<Player> lastSourceOfDamage;
+    public Player lastDamagedPlayer;
+    public bool isSilenced, isStunned;
+    public float HealthPercentage { get => maxHealth > 0 ? health / maxHealth : 0; set => health = value * maxHealth; }
+    public bool CheckGroundBelow(Vector2 pos, float range) => true;
+    void Update() { sinceGrounded = isGrounded ? 0 : sinceGrounded + Time.deltaTime; }
+}
+
+public class WeaponHandler : MonoBehaviour { public Gun gun; public bool isAttacking; }
+public class StunHandler : MonoBehaviour
+{
+    public float stunTime; public bool IsStunned() => stunTime > 0;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void AddStun(float time) { stunTime = Math.Max(stunTime, time); }
+    void Update() { stunTime = Math.Max(0, stunTime - Time.deltaTime); }
+}
+public class PlayerCollision : MonoBehaviour { }
+
+public class HealthHandler : MonoBehaviour
+{
+    CharacterData data => GetComponent<CharacterData>();
+    public float regeneration, flyingFor;
+    public bool isRespawning;
+    public Action delayedReviveAction, reviveAction;
+    public Action<Vector2, bool> takeDamageAction;
+    /// <summary>Damage arrives here; a block that is up stops it unless ignoreBlock.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoDamage(Vector2 damage, Vector2 position, Color blinkColor, GameObject damagingWeapon = null, Player damagingPlayer = null, bool healthRemoval = false, bool lethal = true, bool ignoreBlock = false)
+    {
+        if (data.dead || damage == Vector2.zero) return;
+        if (!ignoreBlock && data.block && data.block.IsBlocking()) { data.block.blockedDamage += damage.magnitude; data.block.BlockAction?.Invoke(BlockTrigger.BlockTriggerType.Default); return; }
+        TakeDamage(damage, position, blinkColor, damagingWeapon, damagingPlayer, lethal, ignoreBlock);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true, bool ignoreBlock = false) => TakeDamage(damage, position, Color.white, damagingWeapon, damagingPlayer, lethal, ignoreBlock);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TakeDamage(Vector2 damage, Vector2 position, Color dmgColor, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true, bool ignoreBlock = false) => CallTakeDamage(damage, position, damagingWeapon, damagingPlayer, lethal);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CallTakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true)
+    {
+        if (data.dead) return;
+        float amount = damage.magnitude;
+        data.health -= amount; if (damagingPlayer) damagingPlayer.data.lastDamagedPlayer = data.player;
+        takeDamageAction?.Invoke(damage, lethal);
+        if (data.health <= 0 && lethal) { data.health = 0; RPCA_Die(damage); }
+        else if (data.health <= 0) data.health = 1;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Heal(float amount) { if (!data.dead) data.health = Math.Min(data.maxHealth, data.health + amount); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_Die(Vector2 deathDirection) { if (data.dead) return; if (data.stats.remainingRespawns > 0) { data.stats.remainingRespawns--; data.health = data.maxHealth; return; } data.dead = true; data.isPlaying = false; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Revive(bool isFullRevive = true) { data.dead = false; data.isPlaying = true; data.health = data.maxHealth; if (isFullRevive) data.stats.remainingRespawns = data.stats.respawns; reviveAction?.Invoke(); }
+    public void CallTakeForce(Vector2 force, ForceMode2D mode = ForceMode2D.Impulse, bool forceIgnoreMass = false, bool ignoreBlock = false, float setFlying = 0f) => data.playerVel.velocity += force / data.playerVel.mass;
+    public void TakeForce(Vector2 force, ForceMode2D mode = ForceMode2D.Impulse, bool forceIgnoreMass = false, bool ignoreBlock = false, float setFlying = 0f) => CallTakeForce(force, mode, forceIgnoreMass, ignoreBlock, setFlying);
+    void Update() { if (!data.dead && regeneration > 0) Heal(regeneration * Time.deltaTime); }
+}
+
+public class PlayerVelocity : MonoBehaviour
+{
+    public Vector2 velocity; public float mass = 100f;
+    public Vector2 position { get => transform.position; set => transform.position = value; }
+    public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) => velocity += mode == ForceMode2D.Impulse ? force / mass : force / mass * Time.fixedDeltaTime;
+    void FixedUpdate() { transform.position += (Vector3)(velocity * Time.fixedDeltaTime); velocity *= 0.98f; }
+}
+
+public class Gravity : MonoBehaviour { public float gravityForce = 1f, exponent = 1f; }
+public class GeneralInput : MonoBehaviour
+{
+    public Vector3 direction, aimDirection = Vector3.right, lastAimDirection, latestPressedDirection;
+    public bool shootWasPressed, shootIsPressed, shootWasReleased, jumpWasPressed, jumpIsPressed;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ResetInput() { direction = Vector3.zero; shootWasPressed = shootIsPressed = shootWasReleased = jumpWasPressed = jumpIsPressed = false; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Update() { }
+}
+
+public partial class CharacterStatModifiers : MonoBehaviour
+{
+    public float movementSpeed = 1f, jump = 1f, health = 1f, sizeMultiplier = 1f, lifeSteal, regen, slow, slowSlow, secondsToTakeDamageOver, gravity = 1f, attackSpeedMultiplier = 1f;
+    public int respawns, remainingRespawns, numberOfJumps;
+    public bool refreshOnDamage, automaticReload = true;
+    public List<GameObject> objectsAddedToPlayer = new List<GameObject>();
+    public Action<Vector2, bool> DealtDamageAction, WasDealtDamageAction, OnReloadDoneAction;
+    public Action<int> OutOfAmmpAction;
+    public void ResetStats() { movementSpeed = jump = health = sizeMultiplier = gravity = 1f; lifeSteal = regen = slow = 0; respawns = remainingRespawns = 0; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DealtDamage(Vector2 damage, bool selfDamage, Player damagedPlayer = null) => DealtDamageAction?.Invoke(damage, selfDamage);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void WasDealtDamage(Vector2 damage, bool selfDamage) => WasDealtDamageAction?.Invoke(damage, selfDamage);
+    public void AddSlowAddative(float slowToAdd, float maxValue = 1f, bool isFastSlow = false) { slow = Math.Min(maxValue, slow + slowToAdd); }
+    public void RPCA_AddSlow(float slowToAdd, bool isFastSlow = false) => AddSlowAddative(slowToAdd);
+}
+
+public class Gun : MonoBehaviour
+{
+    public Player player;
+    public float damage = 1f, projectileSpeed = 1f, reloadTime = 1f, reloadTimeAdd, attackSpeed = 0.3f, spread, evenSpread, recoilMuiltiplier = 1f, projectileSize, knockback = 1f, multiplySpread = 1f, attackSpeedMultiplier = 1f, bodyRecoil, gravity = 1f, drag, size, slow, damageAfterDistanceMultiplier = 1f, timeBetweenBullets, speedMOnBounce = 1f, dmgMOnBounce = 1f, percentageDamage, projectielSimulatonSpeed = 1f, chargeDamageMultiplier = 1f, destroyBulletAfter, unblockable_f;
+    public int ammo, numberOfProjectiles = 1, bursts, reflects, smartBounce, randomBounces;
+    public bool unblockable, ignoreWalls, lockGunToDefault, dontAllowAutoFire, useCharge, isReloading;
+    public Color projectileColor = Color.white;
+    public ObjectsToSpawn[] objectsToSpawn = new ObjectsToSpawn[0];
+    public ProjectilesToSpawn[] projectiles = new ProjectilesToSpawn[0];
+    public Action<GameObject> ShootPojectileAction;
+    public Action AttackAction;
+    public float sinceAttack = 10f, currentCharge;
+    public Holdable holdable;
+    public void ResetStats() { damage = projectileSpeed = reloadTime = knockback = multiplySpread = attackSpeedMultiplier = recoilMuiltiplier = 1f; attackSpeed = 0.3f; ammo = 0; objectsToSpawn = new ObjectsToSpawn[0]; }
+    public bool IsReady(float readuIn = 0f) => sinceAttack >= attackSpeed * attackSpeedMultiplier - readuIn;
+    /// <summary>Fires one projectile (per numberOfProjectiles) along the aim, as pulling the trigger does.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Attack(float charge, bool forceAttack = false, float damageM = 1f, float recoilMultiplier = 1f, bool useAmmo = true)
+    {
+        if (!forceAttack && !IsReady()) return false;
+        var ammoComponent = GetComponent<GunAmmo>(); if (useAmmo && ammoComponent && !ammoComponent.Use()) return false;
+        sinceAttack = 0; AttackAction?.Invoke();
+        Vector3 aim = player ? player.data.aimDirection.normalized : Vector3.right;
+        for (int i = 0; i < Math.Max(1, numberOfProjectiles); i++)
+        {
+            var bullet = new GameObject("Bullet_Base(Clone)") { layer = LayerMask.NameToLayer("Projectile") };
+            bullet.transform.position = transform.position + aim * 1.2f; bullet.transform.rotation = Quaternion.LookRotation(aim);
+            var spawned = bullet.AddComponent<SpawnedAttack>(); spawned.spawner = player; spawned.attackLevel = 1;
+            var move = bullet.AddComponent<MoveTransform>(); move.velocity = aim * 55f * projectileSpeed; move.gravity = 30f * gravity;
+            var hit = bullet.AddComponent<ProjectileHit>(); hit.damage = 55f * damage * damageM; hit.ownPlayer = player; hit.ownWeapon = gameObject; hit.force = 2000f * knockback; hit.projectileColor = projectileColor;
+            bullet.AddComponent<RayCastTrail>();
+            foreach (var o in objectsToSpawn) if (o?.AddToProjectile) UnityEngine.Object.Instantiate(o.AddToProjectile, bullet.transform);
+            ShootPojectileAction?.Invoke(bullet);
+        }
+        return true;
+    }
+    void Update() { sinceAttack += Time.deltaTime; }
+}
+public class ProjectilesToSpawn { public GameObject objectToSpawn; public int numberOfSpawns = 1; }
+public class Holdable : MonoBehaviour { public Player holder; }
+
+public class GunAmmo : MonoBehaviour
+{
+    public int maxAmmo = 3, currentAmmo = 3; public float reloadTimeMultiplier = 1f, reloadTimeAdd, ammoReg;
+    float reloadAt = -1f;
+    Gun gun => GetComponent<Gun>();
+    public bool Use() { if (currentAmmo <= 0) return false; currentAmmo--; if (currentAmmo <= 0) reloadAt = Time.time + ReloadTime(); return true; }
+    public float ReloadTime() => (gun.reloadTime + gun.reloadTimeAdd) * reloadTimeMultiplier;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReloadAmmo(bool playSound = true) { currentAmmo = maxAmmo + gun.ammo; reloadAt = -1f; gun.isReloading = false; gun.player?.data.stats.OnReloadDoneAction?.Invoke(Vector2.zero, false); }
+    void Update() { if (reloadAt >= 0 && Time.time >= reloadAt) ReloadAmmo(); }
+}
+
+public class Block : MonoBehaviour
+{
+    public float cdMultiplier = 1f, cdAdd, cooldown = 4f, counter = 10f, sinceBlock = 10f, blockedDamage, forceToAdd, forceToAddUp, healing;
+    public int additionalBlocks;
+    public bool blockedThisFrame, delayOtherActions;
+    public List<GameObject> objectsToSpawn = new List<GameObject>();
+    public Action<BlockTrigger.BlockTriggerType> BlockAction, BlockActionEarly, FirstBlockActionThatDelaysOthers, SuperFirstBlockAction, BlockRechargeAction;
+    public static bool blocked;
+    public Collider2D collider => GetComponent<Collider2D>();
+    public Vector3 point => transform.position;
+    public void ResetStats() { cdMultiplier = 1f; cdAdd = 0; additionalBlocks = 0; objectsToSpawn.Clear(); }
+    public bool IsBlocking() => sinceBlock < 0.3f;
+    public bool IsOnCD() => counter < Cooldown();
+    public float Cooldown() => (cooldown + cdAdd) * cdMultiplier;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TryBlock() { if (IsOnCD()) return; RPCA_DoBlock(true); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_DoBlock(bool firstBlock, bool dontSetCD = false, BlockTrigger.BlockTriggerType triggerType = BlockTrigger.BlockTriggerType.Default, Vector3 useBlockPos = default, bool onlyBlockEffects = false)
+    {
+        if (firstBlock) { SuperFirstBlockAction?.Invoke(triggerType); FirstBlockActionThatDelaysOthers?.Invoke(triggerType); }
+        BlockActionEarly?.Invoke(triggerType); sinceBlock = 0; if (!dontSetCD) counter = 0; BlockAction?.Invoke(triggerType);
+        foreach (var o in objectsToSpawn.ToArray()) if (o) UnityEngine.Object.Instantiate(o, transform.position, Quaternion.identity);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CallDoBlock(bool firstBlock, bool dontSetCD = false, BlockTrigger.BlockTriggerType triggerType = BlockTrigger.BlockTriggerType.Default, Vector3 useBlockPos = default, bool onlyBlockEffects = false) => RPCA_DoBlock(firstBlock, dontSetCD, triggerType, useBlockPos, onlyBlockEffects);
+    public void SetColor(Color c) { }
+    public void ShowStatusEffectBlock() { }
+    void Update() { counter += Time.deltaTime; sinceBlock += Time.deltaTime; }
+}
+public class BlockTrigger : MonoBehaviour { public enum BlockTriggerType { Default, Echo, Empower, ShieldCharge, None } }
+
+public class CardInfo : MonoBehaviour
+{
+    public enum Rarity { Common, Uncommon, Rare }
+    public string cardName = "", cardDestription = "";
+    public CardInfoStat[] cardStats = new CardInfoStat[0];
+    public Rarity rarity; public CardThemeColor.CardThemeColorType colorTheme; public GameObject cardArt; public CardInfo sourceCard;
+    public bool allowMultiple = true;
+    public CardCategory[] categories = new CardCategory[0], blacklistedCategories = new CardCategory[0];
+    public CardInfo GetComponent_Self => this;
+}
+public class CardCategory : ScriptableObject { }
+public class CardInfoStat { public bool positive; public string amount = "", stat = ""; public CardInfoStat.SimpleAmount simepleAmount; public enum SimpleAmount { notAssigned, aLittleBitOf, Some, aLotOf } }
+public class CardThemeColor { public enum CardThemeColorType { DestructiveRed, FirepowerYellow, DefensiveBlue, TechWhite, EvilPurple, PoisonGreen, NatureBrown, ColdBlue, MagicPink } public CardThemeColorType themeType; public Color bgColor, targetColor; }
+
+/// <summary>Applies a card's stat components to the picking player, then the card's own OnAddCard.</summary>
+public class ApplyCardStats : MonoBehaviour
+{
+    public Player playerToUpgrade;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyStats()
+    {
+        var p = playerToUpgrade; if (!p) return;
+        var card = GetComponent<CardInfo>(); var d = p.data; var g = GetComponent<Gun>(); var s = GetComponent<CharacterStatModifiers>(); var b = GetComponent<Block>();
+        var pg = d.weaponHandler.gun; var ammo = pg.GetComponent<GunAmmo>();
+        if (g) { pg.damage *= g.damage; pg.projectileSpeed *= g.projectileSpeed; pg.reloadTime *= g.reloadTime; pg.attackSpeed *= g.attackSpeed; pg.knockback *= g.knockback; pg.recoilMuiltiplier *= g.recoilMuiltiplier; pg.spread += g.spread; pg.ammo += g.ammo; pg.numberOfProjectiles += g.numberOfProjectiles - 1; pg.objectsToSpawn = pg.objectsToSpawn.Concat(g.objectsToSpawn).ToArray(); ammo.maxAmmo = Math.Max(1, ammo.maxAmmo + g.ammo); }
+        if (s) { d.stats.movementSpeed *= s.movementSpeed; d.stats.jump *= s.jump; d.stats.sizeMultiplier *= s.sizeMultiplier; d.stats.lifeSteal += s.lifeSteal; d.stats.regen += s.regen; d.stats.respawns += s.respawns; d.maxHealth *= s.health; d.health *= s.health; d.stats.health *= s.health; d.healthHandler.regeneration += s.regen; }
+        if (b) { d.block.cdMultiplier *= b.cdMultiplier; d.block.cdAdd += b.cdAdd; d.block.additionalBlocks += b.additionalBlocks; d.block.objectsToSpawn.AddRange(b.objectsToSpawn); }
+        d.currentCards.Add(card.sourceCard ? card.sourceCard : card);
+        GetComponent<CustomCard>()?.OnAddCard(p, pg, ammo, d, d.healthHandler, p.GetComponent<Gravity>(), d.block, d.stats);
+    }
+}
+
+/// <summary>The card pick: offers drawn cards to the picking player and applies the chosen one.</summary>
+public class CardChoice : MonoBehaviour
+{
+    public static CardChoice instance;
+    public CardInfo[] cards = new CardInfo[0];
+    public bool IsPicking;
+    public int pickrID = -1;
+    public Player PickingPlayer => PlayerManager.instance ? PlayerManager.instance.GetPlayerWithID(pickrID) : null;
+    void Awake() { instance = this; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    GameObject GetRanomCard() => ModdingDraw(cards.Where(c => c).ToArray());
+    internal static Func<CardInfo[], GameObject> Draw;
+    static GameObject ModdingDraw(CardInfo[] pool) => Draw != null ? Draw(pool) : pool.Length == 0 ? null : pool[UnityEngine.Random.Range(0, pool.Length)].gameObject;
+    /// <summary>Draws the cards offered to a player, as a pick round does.</summary>
+    public List<CardInfo> Offer(Player picker, int count)
+    {
+        pickrID = picker.playerID; IsPicking = true; var offered = new List<CardInfo>();
+        for (int i = 0; i < count * 20 && offered.Count < count; i++) { var c = GetRanomCard()?.GetComponent<CardInfo>(); if (c && !offered.Contains(c)) offered.Add(c); }
+        IsPicking = false; return offered;
+    }
+    /// <summary>Gives the card to the player, as picking it does.</summary>
+    public static void Give(Player player, CardInfo card)
+    {
+        var copy = UnityEngine.Object.Instantiate(card.gameObject); copy.SetActive(true);
+        var info = copy.GetComponent<CardInfo>(); info.sourceCard = card;
+        var apply = copy.GetComponent<ApplyCardStats>(); apply.playerToUpgrade = player; apply.ApplyStats();
+    }
+}
+
+public class ObjectsToSpawn
+{
+    public enum SpawnOn { all, player, notPlayer }
+    public GameObject effect, AddToProjectile;
+    public SpawnOn spawnOn; public bool spawnAsChild, normalOffset; public int numberOfSpawns = 1; public float scaleFromDamage, scaleStackM = 1f; public bool stacks;
+}
+public class HitInfo { public Vector2 point, normal; public Collider2D collider; public Transform transform; public Rigidbody2D rigidbody; }
+
+public class MoveTransform : MonoBehaviour
+{
+    public Vector3 velocity; public float gravity = 30f, drag, multiplier = 1f, distanceTravelled; public int simulateGravity;
+    void Update()
+    {
+        Vector3 step = velocity * Time.deltaTime * multiplier; velocity += Vector3.down * gravity * Time.deltaTime;
+        var hit = Physics2D.Raycast(transform.position, step, step.magnitude);
+        if (hit && hit.transform != (GetComponent<ProjectileHit>()?.ownPlayer ? GetComponent<ProjectileHit>().ownPlayer.transform : null)) { transform.position = hit.point; GetComponent<ProjectileHit>()?.Hit(new HitInfo { point = hit.point, normal = hit.normal, collider = hit.collider, transform = hit.transform }); return; }
+        transform.position += step; distanceTravelled += step.magnitude;
+        if (distanceTravelled > 300f) Destroy(gameObject);
+    }
+}
+
+public class ProjectileHit : MonoBehaviour
+{
+    public float damage = 55f, force, percentageDamage, dealDamageMultiplierr = 1f, sinceReflect = 10f;
+    public Player ownPlayer; public GameObject ownWeapon; public Color projectileColor = Color.white;
+    public bool isAllowedToSpawnObjects = true, unblockable, fullSelfDamage;
+    public List<HealthHandler> playersHit = new List<HealthHandler>();
+    public Action<HitInfo> hitAction; public Action deathAction;
+    public ObjectsToSpawn[] objectsToSpawn = new ObjectsToSpawn[0];
+    /// <summary>A projectile that reaches a player damages it, or is blocked; at a wall it ends.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Hit(HitInfo hit, bool forceCall = false)
+    {
+        var target = hit.transform ? hit.transform.GetComponentInParent<HealthHandler>() : null;
+        hitAction?.Invoke(hit);
+        if (target && !playersHit.Contains(target))
+        {
+            playersHit.Add(target); var data = target.GetComponent<CharacterData>();
+            if (data.block.IsBlocking() && !unblockable) { data.block.blockedDamage += damage; data.block.BlockAction?.Invoke(BlockTrigger.BlockTriggerType.Default); Block.blocked = true; }
+            else { Vector2 dir = ((Vector2)GetComponent<MoveTransform>().velocity).normalized; target.CallTakeDamage(dir * damage * dealDamageMultiplierr, hit.point, ownWeapon, ownPlayer); ownPlayer?.data.stats.DealtDamage(dir * damage, false, data.player); }
+        }
+        deathAction?.Invoke(); Destroy(gameObject);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_DoHit(Vector2 hitPoint, Vector2 hitNormal, Vector2 vel, int viewID = -1, int colliderID = -1, bool wasBlocked = false) { }
+    public void AddHitAction(Action a) => hitAction += _ => a();
+}
+public class RayCastTrail : MonoBehaviour { public LayerMask mask; public float size, extraSize; public int teamID; [MethodImpl(MethodImplOptions.NoInlining)] public void MoveRay() { } }
+public class SpawnedAttack : MonoBehaviour { public Player spawner; public int attackLevel; public float attackID; public bool IsMine() => !spawner || spawner.data.view.IsMine; public void SetColor(Color c) { } }
+public class RayHitEffect : MonoBehaviour { }
+public class SyncProjectile : MonoBehaviour { public bool active = true; }
+public class ChildRPC : MonoBehaviour { }
+public class ForceMultiplier : MonoBehaviour { public float multiplier = 1f; }
+public class Collider : Component { }
+public class Holding : MonoBehaviour { public Holdable holdable; }
+public class HoldingObject : MonoBehaviour { public Holding holder; public Player player; }
+public class ParticleSystemRenderer : Renderer { }
+
+public class BounceEffectRetarget : MonoBehaviour { }
+public class CardBar : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] public void ClearBar() { } }
+public class CardInfoDisplayer : MonoBehaviour { }
+public class CardVisuals : MonoBehaviour { public bool isSelected; [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeSelected(bool selected) { isSelected = selected; } }
+public class CharacterCreatorItemLoader : MonoBehaviour { public static CharacterCreatorItemLoader instance; }
+public class CharacterItem : MonoBehaviour { public CharacterItemType itemType; }
+public enum CharacterItemType { Eyes, Mouth, Detail }
+public class CharacterSelectionMenu : MonoBehaviour { }
+public class Empower : MonoBehaviour { }
+public class EmpowerStopBlockObjectFollow : MonoBehaviour { }
+public class EscapeMenuHandler : MonoBehaviour { public static bool isEscMenu; [MethodImpl(MethodImplOptions.NoInlining)] void Update() { } }
+public class GM_ArmsRace : MonoBehaviour { public static GM_ArmsRace instance; }
+public class GM_Test : MonoBehaviour { }
+public class MenuControllerHandler : MonoBehaviour { public enum MenuControl { Mouse, Controller, Unassigned } public static MenuControl menuControl; }
+public class OutOfBoundsHandler : MonoBehaviour { CharacterData data; [MethodImpl(MethodImplOptions.NoInlining)] void Start() { data = GetComponentInParent<CharacterData>(); } }
+public class PlayerAssigner : MonoBehaviour { public static PlayerAssigner instance; }
+public class PlayerSkin : MonoBehaviour { public Color color, backgroundColor, winText, particleEffect; }
+public class ReloadTigger : MonoBehaviour { }
+public class RemoteControl : MonoBehaviour { }
+public class ShieldCharge : MonoBehaviour { }
+public class StunPlayer : MonoBehaviour { }
+public class Thruster : MonoBehaviour { }
