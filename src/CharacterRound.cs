@@ -36,7 +36,7 @@ namespace CyroTix {
             rushing = owner.Active(out HeroRule rush) && rush.Power==Power.Rush;
         }
         private void FixedUpdate() { if(hit && source && Combat.Owns(source.Player) && (point!=Plugin.Point || !Combat.Active)) AllyBulletInterceptor.RemoveRound(hit); }
-        internal void Impact(Vector2 where, Vector2 velocity, Player direct) {
+        internal void Impact(Vector2 where, Vector2 velocity, Player direct = null) {
             // Every guard must pass: a round whose owner is gone, not acting or no longer has the
             // ability, whose point is stale, or whose ProjectileHit now names another player does
             // nothing.

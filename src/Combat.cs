@@ -23,7 +23,7 @@ namespace CyroTix
         /// visual whose count and duration arguments are 5 and 0.55 for periodic bursts and 2 and
         /// 0.4 otherwise.
         /// </summary>
-        private void Burst(Ability id, Vector2 center, float radius, float damage, float push, bool periodic = false)
+        private void Burst(Ability id, Vector2 center, float radius, float damage, float push = 0f, bool periodic = false)
         {
             // A zero or negative radius skips both the damage and the visual.
             if (radius <= 0f) return;

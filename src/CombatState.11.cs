@@ -752,7 +752,7 @@ namespace CyroTix
         /// damaged.
         /// </summary>
         private int Beam(Ability id, Vector2 start, Vector2 aim, float range, float width,
-            float damage, float push, Affliction? status = null, float duration = 0f,
+            float damage = 0f, float push = 0f, Affliction? status = null, float duration = 0f,
             float tick = 0f, int effect = 0)
         {
             // ForwardPoint can end short of the full range. The hit test uses that shorter length,

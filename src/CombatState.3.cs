@@ -193,7 +193,7 @@ namespace CyroTix
         /// nextDiv. Calls from SyncAgeField pass broadcast false, so the copy neither re-sends the
         /// RPC nor emits its own visual.
         /// </summary>
-        private void Field(Ability id, Power power, Vector2 at, float duration, float radius, float damage, bool broadcast = true)
+        private void Field(Ability id, Power power, Vector2 at, float duration, float radius, float damage = 0f, bool broadcast = true)
         {
             fieldId=id; fieldPower=power; fieldCenter=at; fieldUntil=Now+duration; fieldRadius=radius; fieldAmount=damage; pulseAt=Now+.34f; nextDiv=0; captures=0; arcFields.Add(this);
             if(!broadcast) return;

@@ -241,7 +241,7 @@ namespace CyroTix
         /// the origin. Nearest shrinks with each pick, so a later candidate must be closer to
         /// replace the current one.
         /// </summary>
-        private Player AimTarget(Vector2 origin, Vector2 direction, float distance, float width)
+        private Player AimTarget(Vector2 origin, Vector2 direction, float distance, float width = 1.18f)
         {
             Player best = null;
             float nearest = distance;

@@ -292,7 +292,7 @@ namespace CyroTix
         {
             ResetDarkPoint();
             fields.RemoveAll(field => field.Ability == Ability.DarkKing);
-            sequences.RemoveAll(sequence => sequence.Hero == Ability.DarkKing);
+            sequences.RemoveAll(sequence => sequence.Where == Ability.DarkKing);
             if (fieldId == Ability.DarkKing)
             {
                 arcFields.Remove(this);

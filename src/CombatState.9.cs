@@ -244,7 +244,7 @@ namespace CyroTix {
         /// <summary>
         /// When the queue already holds MaxFields entries, new strikes are dropped without notice.
         /// </summary>
-        private void Schedule(Ability id, float delay, Vector2 here, Vector2 aim, float radius, float amount, bool beam) { if (sequences.Count < MaxFields) sequences.Add((Now + delay, id, here, aim, radius, amount, beam)); }
+        private void Schedule(Ability id, float delay, Vector2 here, Vector2 aim, float radius, float amount, bool beam = false) { if (sequences.Count < MaxFields) sequences.Add((Now + delay, id, here, aim, radius, amount, beam)); }
         private void TickEternal() {
             summons.RemoveAll(x => !x || !x.Live);
             // Walks backward so RemoveAt does not skip entries. A due strike is discarded if the

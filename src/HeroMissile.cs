@@ -37,7 +37,7 @@ public sealed class HeroMissile : MonoBehaviour {
 	}
 
 	internal static void Launch(Player player, Ability id, HeroRule rule,
-			Vector2 from, Vector2 aim, Player homing) {
+			Vector2 from, Vector2 aim, Player homing = null) {
 		// An aim vector shorter than 0.1 is ignored, and the missile starts 0.46 units ahead of
 		// the caster.
 		if (aim.sqrMagnitude < 0.01f) return;
@@ -51,7 +51,7 @@ public sealed class HeroMissile : MonoBehaviour {
 	}
 
 	internal static void LaunchFragment(Player player, Ability id, Vector2 from,
-			Vector2 direction, Player excluded, float damage, bool guide) {
+			Vector2 direction, Player excluded = null, float damage = 12f, bool guide = false) {
 		Vector2 axis = direction.normalized;
 		// When guided, takes the first player from Combat.Nearby, other than the excluded one,
 		// whose direction is within about 45 degrees of the axis (dot above 0.7).

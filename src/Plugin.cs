@@ -98,7 +98,7 @@ internal static class BattleSystems {
     /// Runs only on the client that owns the source. It returns silently when combat is inactive,
     /// the target is dead, an ally or blocking, or the values are out of range.
     /// </summary>
-    internal static void Inflict(Player source, Player target, Ability id, Affliction status, float seconds, float damage) {
+    internal static void Inflict(Player source, Player target, Ability id, Affliction status, float seconds, float damage = 0f) {
         if (!Combat.Active || !Combat.Owns(source) || !Combat.Alive(target) || !Combat.Enemy(source, target) || target.data.block.IsBlocking()) return;
         // The check is a negated positive test, so NaN seconds or damage fail every comparison and
         // are rejected. Durations of zero or above 4 seconds are also dropped, and the explicit

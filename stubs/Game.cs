@@ -197,14 +197,28 @@ public class Gun : MonoBehaviour
         {
             var bullet = new GameObject("Bullet_Base(Clone)") { layer = LayerMask.NameToLayer("Projectile") };
             bullet.transform.position = transform.position + aim * 1.2f; bullet.transform.rotation = Quaternion.LookRotation(aim);
-            var spawned = bullet.AddComponent<SpawnedAttack>(); spawned.spawner = player; spawned.attackLevel = 1;
-            var move = bullet.AddComponent<MoveTransform>(); move.velocity = aim * 55f * projectileSpeed; move.gravity = 30f * gravity;
-            var hit = bullet.AddComponent<ProjectileHit>(); hit.damage = 55f * damage * damageM; hit.ownPlayer = player; hit.ownWeapon = gameObject; hit.force = 2000f * knockback; hit.projectileColor = projectileColor;
-            bullet.AddComponent<RayCastTrail>();
-            foreach (var o in objectsToSpawn) if (o?.AddToProjectile) UnityEngine.Object.Instantiate(o.AddToProjectile, bullet.transform);
+            BulletInit(bullet, Math.Max(1, numberOfProjectiles), damageM, 0f, useAmmo);
             ShootPojectileAction?.Invoke(bullet);
         }
         return true;
+    }
+    /// <summary>Makes a fired bullet a projectile of this gun.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void BulletInit(GameObject bullet, int usedNumberOfProjectiles, float damageM, float randomSeed, bool useAmmo = true)
+    {
+        var spawned = bullet.AddComponent<SpawnedAttack>(); spawned.spawner = player; spawned.attackLevel = 1;
+        bullet.AddComponent<MoveTransform>(); bullet.AddComponent<ProjectileHit>(); bullet.AddComponent<RayCastTrail>();
+        ApplyProjectileStats(bullet, usedNumberOfProjectiles, damageM, randomSeed);
+    }
+    /// <summary>Gives the projectile this gun's speed, damage, knockback, colour and spawned objects.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ApplyProjectileStats(GameObject obj, int numOfProj = 1, float damageM = 1f, float randomSeed = 0f)
+    {
+        Vector3 aim = player ? player.data.aimDirection.normalized : Vector3.right;
+        var move = obj.GetComponent<MoveTransform>(); move.velocity = aim * 55f * projectileSpeed; move.gravity = 30f * gravity;
+        var hit = obj.GetComponent<ProjectileHit>(); hit.damage = 55f * damage * damageM; hit.ownPlayer = player; hit.ownWeapon = gameObject; hit.force = 2000f * knockback; hit.projectileColor = projectileColor;
+        hit.objectsToSpawn = objectsToSpawn; hit.unblockable = unblockable;
+        foreach (var o in objectsToSpawn) if (o?.AddToProjectile) UnityEngine.Object.Instantiate(o.AddToProjectile, obj.transform);
     }
     void Update() { sinceAttack += Time.deltaTime; }
 }
@@ -322,6 +336,16 @@ public class ObjectsToSpawn
     public enum SpawnOn { all, player, notPlayer }
     public GameObject effect, AddToProjectile;
     public SpawnOn spawnOn; public bool spawnAsChild, normalOffset; public int numberOfSpawns = 1; public float scaleFromDamage, scaleStackM = 1f; public bool stacks;
+    /// <summary>Spawns the descriptor's effect at the hit point, numberOfSpawns times, unless its SpawnOn rule excludes the hit.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static GameObject[] SpawnObject(Transform spawnerTransform, HitInfo hit, ObjectsToSpawn objectToSpawn, HealthHandler playerHealth, PlayerSkin playerSkins, float damage = 55f, SpawnedAttack spawnedAttack = null, bool wasBlocked = false)
+    {
+        if (!objectToSpawn.effect || (objectToSpawn.spawnOn == SpawnOn.player && !playerHealth) || (objectToSpawn.spawnOn == SpawnOn.notPlayer && playerHealth)) return new GameObject[0];
+        var spawned = new GameObject[Math.Max(1, objectToSpawn.numberOfSpawns)];
+        for (int i = 0; i < spawned.Length; i++)
+            spawned[i] = objectToSpawn.spawnAsChild && hit.transform ? UnityEngine.Object.Instantiate(objectToSpawn.effect, hit.transform) : UnityEngine.Object.Instantiate(objectToSpawn.effect, hit.point, Quaternion.identity);
+        return spawned;
+    }
 }
 public class HitInfo { public Vector2 point, normal; public Collider2D collider; public Transform transform; public Rigidbody2D rigidbody; }
 
@@ -352,6 +376,9 @@ public class ProjectileHit : MonoBehaviour
     {
         var target = hit.transform ? hit.transform.GetComponentInParent<HealthHandler>() : null;
         hitAction?.Invoke(hit);
+        if (isAllowedToSpawnObjects) foreach (var o in objectsToSpawn) if (o != null) ObjectsToSpawn.SpawnObject(transform, hit, o, target, null, damage, GetComponent<SpawnedAttack>(), false);
+        var bounce = GetComponentInChildren<BounceEffectRetarget>();
+        if (bounce && !target) { var next = bounce.FindTarget(hit); var move = GetComponent<MoveTransform>(); if (next && move) { move.velocity = ((Vector2)next.transform.position - hit.point).normalized * move.velocity.magnitude; transform.position = hit.point + hit.normal * 0.1f; playersHit.Clear(); return; } }
         if (target && !playersHit.Contains(target))
         {
             playersHit.Add(target); var data = target.GetComponent<CharacterData>();
@@ -375,7 +402,12 @@ public class Holding : MonoBehaviour { public Holdable holdable; }
 public class HoldingObject : MonoBehaviour { public Holding holder; public Player player; }
 public class ParticleSystemRenderer : Renderer { }
 
-public class BounceEffectRetarget : MonoBehaviour { }
+public class BounceEffectRetarget : MonoBehaviour
+{
+    /// <summary>The nearest live player to the bounce point, or null.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Player FindTarget(HitInfo hit) => PlayerManager.instance.players.Where(p => !p.data.dead).OrderBy(p => ((Vector2)p.transform.position - hit.point).sqrMagnitude).FirstOrDefault();
+}
 public class CardBar : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] public void ClearBar() { } }
 public class CardInfoDisplayer : MonoBehaviour { }
 public class CardVisuals : MonoBehaviour { public bool isSelected; [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeSelected(bool selected) { isSelected = selected; } }
