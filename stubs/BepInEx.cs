@@ -269,3 +269,12 @@ namespace BepInEx.Configuration
         }
     }
 }
+
+namespace HarmonyLib
+{
+    /// <summary>BepInEx ships HarmonyX, whose Harmony has UnpatchSelf; on Lib.Harmony it is UnpatchAll by id.</summary>
+    public static class HarmonySelfExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}

@@ -38,6 +38,9 @@ public class PlayerManager : MonoBehaviour
     public Player GetPlayerWithID(int id) => players.FirstOrDefault(p => p && p.playerID == id);
     public Player GetPlayerWithActorID(int actor) => players.FirstOrDefault(p => p && p.data.view.OwnerActorNr == actor);
     public void RemovePlayer(Player p) => players.Remove(p);
+    /// <summary>The one standing player when every player still alive is on one team, else null.</summary>
+    public Player GetLastPlayerAlive() { var alive = players.Where(p => p && !p.data.dead).ToList(); return alive.Count > 0 && alive.All(p => p.teamID == alive[0].teamID) ? alive[0] : null; }
+    public int GetOtherTeam(int team) => players.Select(p => p.teamID).Where(t => t != team).DefaultIfEmpty(team).First();
     /// <summary>Builds a fighter with all its parts, as the game's player prefab has them.</summary>
     public Player SpawnPlayer(int teamID, int playerID, int actor = 1)
     {
@@ -92,7 +95,13 @@ public class StunHandler : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void AddStun(float time) { stunTime = Math.Max(stunTime, time); }
     void Update() { stunTime = Math.Max(0, stunTime - Time.deltaTime); }
 }
-public class PlayerCollision : MonoBehaviour { }
+public class PlayerCollision : MonoBehaviour
+{
+    public Action<Vector2, Vector2, Player> collideWithPlayerAction;
+    int ignoreWallFrames;
+    public void IgnoreWallForFrames(int frames) { ignoreWallFrames = frames; }
+    void FixedUpdate() { if (ignoreWallFrames > 0) ignoreWallFrames--; }
+}
 
 public class HealthHandler : MonoBehaviour
 {
@@ -126,7 +135,7 @@ public class HealthHandler : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Heal(float amount) { if (!data.dead) data.health = Math.Min(data.maxHealth, data.health + amount); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPCA_Die(Vector2 deathDirection) { if (data.dead) return; if (data.stats.remainingRespawns > 0) { data.stats.remainingRespawns--; data.health = data.maxHealth; return; } data.dead = true; data.isPlaying = false; }
+    public void RPCA_Die(Vector2 deathDirection) { if (data.dead) return; if (data.stats.remainingRespawns > 0) { data.stats.remainingRespawns--; data.health = data.maxHealth; return; } data.dead = true; data.isPlaying = false; if (GM_ArmsRace.instance) GM_ArmsRace.instance.PlayerDied(data.player, PlayerManager.instance.players.Count(p => p && !p.data.dead)); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Revive(bool isFullRevive = true) { data.dead = false; data.isPlaying = true; data.health = data.maxHealth; if (isFullRevive) data.stats.remainingRespawns = data.stats.respawns; reviveAction?.Invoke(); }
     public void CallTakeForce(Vector2 force, ForceMode2D mode = ForceMode2D.Impulse, bool forceIgnoreMass = false, bool ignoreBlock = false, float setFlying = 0f) => data.playerVel.velocity += force / data.playerVel.mass;
@@ -159,8 +168,10 @@ public partial class CharacterStatModifiers : MonoBehaviour
     public int respawns, remainingRespawns, numberOfJumps;
     public bool refreshOnDamage, automaticReload = true;
     public List<GameObject> objectsAddedToPlayer = new List<GameObject>();
-    public Action<Vector2, bool> DealtDamageAction, WasDealtDamageAction, OnReloadDoneAction;
-    public Action<int> OutOfAmmpAction;
+    public Action<Vector2, bool> DealtDamageAction, WasDealtDamageAction;
+    public Action<int> OnReloadDoneAction, OutOfAmmpAction;
+    /// <summary>Applies the size multiplier to the character, as the game does after a stat change.</summary>
+    public void WasUpdated() { transform.localScale = Vector3.one * sizeMultiplier; }
     public void ResetStats() { movementSpeed = jump = health = sizeMultiplier = gravity = 1f; lifeSteal = regen = slow = 0; respawns = remainingRespawns = 0; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DealtDamage(Vector2 damage, bool selfDamage, Player damagedPlayer = null) => DealtDamageAction?.Invoke(damage, selfDamage);
@@ -227,13 +238,13 @@ public class Holdable : MonoBehaviour { public Player holder; }
 
 public class GunAmmo : MonoBehaviour
 {
-    public int maxAmmo = 3, currentAmmo = 3; public float reloadTimeMultiplier = 1f, reloadTimeAdd, ammoReg;
+    public int maxAmmo = 3, currentAmmo = 3; public float reloadTime = 2f, reloadTimeMultiplier = 1f, reloadTimeAdd, ammoReg;
     float reloadAt = -1f;
     Gun gun => GetComponent<Gun>();
     public bool Use() { if (currentAmmo <= 0) return false; currentAmmo--; if (currentAmmo <= 0) reloadAt = Time.time + ReloadTime(); return true; }
-    public float ReloadTime() => (gun.reloadTime + gun.reloadTimeAdd) * reloadTimeMultiplier;
+    public float ReloadTime() => (reloadTime + reloadTimeAdd + gun.reloadTimeAdd) * reloadTimeMultiplier * gun.reloadTime;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ReloadAmmo(bool playSound = true) { currentAmmo = maxAmmo + gun.ammo; reloadAt = -1f; gun.isReloading = false; gun.player?.data.stats.OnReloadDoneAction?.Invoke(Vector2.zero, false); }
+    public void ReloadAmmo(bool playSound = true) { currentAmmo = maxAmmo + gun.ammo; reloadAt = -1f; gun.isReloading = false; gun.player?.data.stats.OnReloadDoneAction?.Invoke(currentAmmo); }
     void Update() { if (reloadAt >= 0 && Time.time >= reloadAt) ReloadAmmo(); }
 }
 
@@ -395,12 +406,16 @@ public class RayCastTrail : MonoBehaviour { public LayerMask mask; public float 
 public class SpawnedAttack : MonoBehaviour { public Player spawner; public int attackLevel; public float attackID; public bool IsMine() => !spawner || spawner.data.view.IsMine; public void SetColor(Color c) { } }
 public class RayHitEffect : MonoBehaviour { }
 public class SyncProjectile : MonoBehaviour { public bool active = true; }
-public class ChildRPC : MonoBehaviour { }
+public class ChildRPC : MonoBehaviour
+{
+    public Dictionary<string, Action<Vector2, Vector2, int>> childRPCsVector2Vector2Int = new Dictionary<string, Action<Vector2, Vector2, int>>();
+    public void CallFunction(string key, Vector2 a, Vector2 b, int c) { if (childRPCsVector2Vector2Int.TryGetValue(key, out var f)) f(a, b, c); }
+}
 public class ForceMultiplier : MonoBehaviour { public float multiplier = 1f; }
-public class Collider : Component { }
+public class Collider : Component { public bool enabled { get; set; } = true; }
 public class Holding : MonoBehaviour { public Holdable holdable; }
 public class HoldingObject : MonoBehaviour { public Holding holder; public Player player; }
-public class ParticleSystemRenderer : Renderer { }
+public class ParticleSystemRenderer : Renderer { public ParticleSystemRenderMode renderMode { get; set; } public float lengthScale { get; set; } = 2f; public float velocityScale { get; set; } }
 
 public class BounceEffectRetarget : MonoBehaviour
 {
@@ -411,21 +426,129 @@ public class BounceEffectRetarget : MonoBehaviour
 public class CardBar : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] public void ClearBar() { } }
 public class CardInfoDisplayer : MonoBehaviour { }
 public class CardVisuals : MonoBehaviour { public bool isSelected; [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeSelected(bool selected) { isSelected = selected; } }
-public class CharacterCreatorItemLoader : MonoBehaviour { public static CharacterCreatorItemLoader instance; }
-public class CharacterItem : MonoBehaviour { public CharacterItemType itemType; }
+public class CharacterCreatorItemLoader : MonoBehaviour
+{
+    public static CharacterCreatorItemLoader instance;
+    public CharacterItem[] eyes = new CharacterItem[0], mouths = new CharacterItem[0], accessories = new CharacterItem[0];
+    [MethodImpl(MethodImplOptions.NoInlining)] void Awake() { instance = this; }
+    public void UpdateItems(CharacterItemType type, CharacterItem[] items) { if (type == CharacterItemType.Eyes) eyes = items; else if (type == CharacterItemType.Mouth) mouths = items; else accessories = items; }
+}
+public class CharacterItem : MonoBehaviour { public CharacterItemType itemType; public Sprite sprite; public float scale = 1f; }
 public enum CharacterItemType { Eyes, Mouth, Detail }
 public class CharacterSelectionMenu : MonoBehaviour { }
 public class Empower : MonoBehaviour { }
 public class EmpowerStopBlockObjectFollow : MonoBehaviour { }
 public class EscapeMenuHandler : MonoBehaviour { public static bool isEscMenu; [MethodImpl(MethodImplOptions.NoInlining)] void Update() { } }
-public class GM_ArmsRace : MonoBehaviour { public static GM_ArmsRace instance; }
-public class GM_Test : MonoBehaviour { }
+public class GM_ArmsRace : MonoBehaviour
+{
+    public static GM_ArmsRace instance;
+    bool isTransitioning; PhotonView view; int p1Points, p2Points, p1Rounds, p2Rounds;
+    public int pointsToWinRound = 2;
+    void Awake() { instance = this; view = GetComponent<PhotonView>(); }
+    /// <summary>When one team stands alone it wins the point.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlayerDied(Player killedPlayer, int playersAlive)
+    {
+        var last = PlayerManager.instance.GetLastPlayerAlive();
+        if (!last || isTransitioning || !PhotonNetwork.IsMasterClient) return;
+        TimeHandler.instance?.DoSlowDown();
+        view.RPC("RPCA_NextRound", RpcTarget.All, last.teamID, 1 - last.teamID, p1Points, p2Points, p1Rounds, p2Rounds);
+    }
+    [PunRPC]
+    public void RPCA_NextRound(int winningTeamID, int losingTeamID, int p1Points, int p2Points, int p1Rounds, int p2Rounds)
+    {
+        if (winningTeamID == 0) p1Points++; else p2Points++;
+        if (p1Points >= pointsToWinRound) { p1Rounds++; p1Points = p2Points = 0; }
+        if (p2Points >= pointsToWinRound) { p2Rounds++; p1Points = p2Points = 0; }
+        this.p1Points = p1Points; this.p2Points = p2Points; this.p1Rounds = p1Rounds; this.p2Rounds = p2Rounds;
+        UnboundLib.GameModes.GameModeManager.CurrentHandler?.SetTeamScore(0, new UnboundLib.GameModes.TeamScore(p1Points, p1Rounds));
+        UnboundLib.GameModes.GameModeManager.CurrentHandler?.SetTeamScore(1, new UnboundLib.GameModes.TeamScore(p2Points, p2Rounds));
+    }
+}
+public class TimeHandler : MonoBehaviour
+{
+    public static TimeHandler instance;
+    public float baseTimeScale = 1f;
+    void Awake() { instance = this; }
+    public void DoSlowDown() { Time.timeScale = baseTimeScale * .5f; }
+}
+public class MainCam : MonoBehaviour { public static MainCam instance; public Camera cam; void Awake() { instance = this; cam = GetComponent<Camera>(); } }
+public static class Optionshandler { public static bool lockMouse; }
+public class GamefeelManager : MonoBehaviour { public static Vector2 lastShake; public static void GameFeel(Vector2 shake) { lastShake = shake; } }
+public class RayHitDrill : MonoBehaviour { }
+public class TrickShot : MonoBehaviour { }
+public class ReflectEvent : MonoBehaviour { }
+public class GM_Test : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] public void PlayerDied(Player killedPlayer, int playersAlive) { } }
 public class MenuControllerHandler : MonoBehaviour { public enum MenuControl { Mouse, Controller, Unassigned } public static MenuControl menuControl; }
 public class OutOfBoundsHandler : MonoBehaviour { CharacterData data; [MethodImpl(MethodImplOptions.NoInlining)] void Start() { data = GetComponentInParent<CharacterData>(); } }
 public class PlayerAssigner : MonoBehaviour { public static PlayerAssigner instance; }
 public class PlayerSkin : MonoBehaviour { public Color color, backgroundColor, winText, particleEffect; }
-public class ReloadTigger : MonoBehaviour { }
-public class RemoteControl : MonoBehaviour { }
-public class ShieldCharge : MonoBehaviour { }
-public class StunPlayer : MonoBehaviour { }
-public class Thruster : MonoBehaviour { }
+public class ReloadTigger : MonoBehaviour
+{
+    public UnityEngine.Events.UnityEvent reloadDoneEvent = new UnityEngine.Events.UnityEvent(), outOfAmmoEvent = new UnityEngine.Events.UnityEvent();
+    CharacterStatModifiers stats;
+    [MethodImpl(MethodImplOptions.NoInlining)] void Start() { stats = GetComponentInParent<CharacterStatModifiers>(); stats.OnReloadDoneAction += OnReloadDone; stats.OutOfAmmpAction += OnOutOfAmmo; }
+    [MethodImpl(MethodImplOptions.NoInlining)] void OnDestroy() { if (stats) { stats.OnReloadDoneAction -= OnReloadDone; stats.OutOfAmmpAction -= OnOutOfAmmo; } }
+    void OnReloadDone(int ammo) => reloadDoneEvent.Invoke();
+    void OnOutOfAmmo(int ammo) => outOfAmmoEvent.Invoke();
+}
+public class RemoteControl : MonoBehaviour
+{
+    public float rotateSpeed = 200f;
+    MoveTransform move; SpawnedAttack attack;
+    [MethodImpl(MethodImplOptions.NoInlining)] void Start() { move = GetComponentInParent<MoveTransform>(); attack = GetComponentInParent<SpawnedAttack>(); }
+    /// <summary>Steers the round toward the mouse, as the owner aims it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] void Update()
+    {
+        if (!move || !MainCam.instance || !MainCam.instance.cam) return;
+        Vector3 aim = MainCam.instance.cam.ScreenToWorldPoint(Input.mousePosition) - transform.position;
+        move.velocity = Vector3.RotateTowards(move.velocity, aim.normalized * move.velocity.magnitude, rotateSpeed * Mathf.Deg2Rad * Time.deltaTime, 0f);
+    }
+}
+public class ShieldCharge : MonoBehaviour
+{
+    CharacterData data; Block block; ChildRPC rpc; PlayerCollision collision;
+    public float damagePerLevel = 25f;
+    [MethodImpl(MethodImplOptions.NoInlining)] void Start()
+    {
+        data = GetComponentInParent<CharacterData>(); block = GetComponentInParent<Block>(); rpc = GetComponentInParent<ChildRPC>();
+        collision = data ? data.GetComponent<PlayerCollision>() : null;
+        if (collision) collision.collideWithPlayerAction += Collide;
+        if (block) block.SuperFirstBlockAction += DoBlock;
+        if (rpc) rpc.childRPCsVector2Vector2Int["ShieldChargeCollide"] = RPCA_Collide;
+    }
+    public void DoBlock(BlockTrigger.BlockTriggerType trigger) { if (data) data.playerVel.velocity += (Vector2)data.aimDirection * 30f; }
+    public void Collide(Vector2 point, Vector2 normal, Player other) { if (rpc) rpc.CallFunction("ShieldChargeCollide", point, normal, other.playerID); }
+    [MethodImpl(MethodImplOptions.NoInlining)] void RPCA_Collide(Vector2 point, Vector2 normal, int playerID)
+    {
+        var other = PlayerManager.instance.GetPlayerWithID(playerID);
+        if (other) other.data.healthHandler.TakeDamage(normal * -damagePerLevel, point, null, data ? data.player : null);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] void OnDestroy()
+    {
+        if (collision) collision.collideWithPlayerAction -= Collide;
+        if (block) block.SuperFirstBlockAction -= DoBlock;
+        if (rpc) rpc.childRPCsVector2Vector2Int.Remove("ShieldChargeCollide");
+    }
+}
+public class StunPlayer : MonoBehaviour
+{
+    public enum TargetPlayer { OtherPlayer, Parent }
+    public TargetPlayer targetPlayer;
+    public float time = .5f;
+    Player target;
+    /// <summary>Stuns the chosen player; with no target yet it picks by targetPlayer.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Go()
+    {
+        var source = GetComponentInParent<Player>();
+        if (!target) target = targetPlayer == TargetPlayer.Parent ? source : PlayerManager.instance.GetOtherPlayer(source);
+        if (target) target.data.stunHandler.AddStun(time);
+    }
+}
+public class Thruster : MonoBehaviour
+{
+    public float force = 10000f;
+    Rigidbody2D body;
+    [MethodImpl(MethodImplOptions.NoInlining)] void Start() { body = GetComponentInParent<Rigidbody2D>(); }
+    void FixedUpdate() { if (body) body.AddForce(transform.forward * force * Time.fixedDeltaTime); }
+}

@@ -49,6 +49,7 @@ namespace Photon.Realtime
     public class Room
     {
         public string Name { get; set; } = "offline";
+        public bool IsVisible { get; set; } = true;
         public Hashtable CustomProperties { get; } = new Hashtable();
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int PlayerCount => Players.Count;

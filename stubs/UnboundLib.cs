@@ -11,6 +11,11 @@ using UnityEngine.UI;
 
 namespace UnboundLib
 {
+    public static class ExtensionMethods
+    {
+        /// <summary>Replaces each character that is not a letter, digit or underscore with an underscore.</summary>
+        public static string Sanitize(this string text) => new string(text.Select(c => char.IsLetterOrDigit(c) || c == '_' ? c : '_').ToArray());
+    }
     public class Unbound : MonoBehaviour
     {
         static Unbound instance;
@@ -81,7 +86,7 @@ namespace UnboundLib.Cards
             card.cardInfo = info; card.gun = gun; card.cardStats = apply; card.statModifiers = stats; card.block = block;
             info.cardName = card.GetTitle(); info.cardDestription = card.GetDescription(); info.cardStats = card.GetStats() ?? new CardInfoStat[0];
             info.rarity = card.GetRarity(); info.colorTheme = card.GetTheme(); info.cardArt = card.GetCardArt(); info.sourceCard = info;
-            go.name = "__" + card.GetModName() + "__" + info.cardName;
+            go.name = ("__" + card.GetModName() + "__" + info.cardName).Sanitize();
             card.SetupCard(info, gun, apply, stats, block);
             cards.Add(info);
             callback?.Invoke(info);
@@ -96,6 +101,15 @@ namespace UnboundLib.GameModes
     {
         string Name { get; }
         TeamScore GetTeamScore(int teamID);
+        void SetTeamScore(int teamID, TeamScore score);
+    }
+    /// <summary>The Arms Race game mode's handler: keeps each team's points and rounds.</summary>
+    public class ArmsRaceHandler : IGameModeHandler
+    {
+        readonly Dictionary<int, TeamScore> scores = new Dictionary<int, TeamScore>();
+        public string Name => "Arms Race";
+        public TeamScore GetTeamScore(int teamID) => scores.TryGetValue(teamID, out var s) ? s : default;
+        public void SetTeamScore(int teamID, TeamScore score) { scores[teamID] = score; }
     }
     public static class GameModeHooks
     {

@@ -227,6 +227,10 @@ namespace UnityEngine
     }
 
     public sealed class GUILayoutOption { internal GUILayoutOption() { } }
+    public static class GUILayoutUtility
+    {
+        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0, 0, width, height);
+    }
     public static class GUILayout
     {
         public static GUILayoutOption Width(float w) => new GUILayoutOption();
@@ -247,6 +251,7 @@ namespace UnityEngine
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] o) => GUI.Toggle(default, value, text);
         public static string TextField(string text, params GUILayoutOption[] o) => GUI.TextField(default, text);
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] o) => GUI.TextField(default, text);
+        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] o) { var t = GUI.TextField(default, text) ?? ""; return t.Length > maxLength ? t.Substring(0, maxLength) : t; }
         public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] o) => value;
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }

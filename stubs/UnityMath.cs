@@ -76,6 +76,14 @@ namespace UnityEngine
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t) => Lerp(a, b, t);
+        /// <summary>Turns a toward b in the x-y plane by at most maxRadians; the length moves by at most maxMagnitude.</summary>
+        public static Vector3 RotateTowards(Vector3 a, Vector3 b, float maxRadians, float maxMagnitude)
+        {
+            float la = a.magnitude, lb = b.magnitude; if (la < 1e-6f || lb < 1e-6f) return MoveTowards(a, b, maxMagnitude);
+            float from = (float)Math.Atan2(a.y, a.x), delta = Mathf.DeltaAngle(from * Mathf.Rad2Deg, (float)Math.Atan2(b.y, b.x) * Mathf.Rad2Deg) * Mathf.Deg2Rad;
+            float angle = from + Mathf.Clamp(delta, -maxRadians, maxRadians), length = Mathf.MoveTowards(la, lb, maxMagnitude);
+            return new Vector3((float)Math.Cos(angle) * length, (float)Math.Sin(angle) * length, 0);
+        }
         public static Vector3 MoveTowards(Vector3 a, Vector3 b, float step) { Vector3 d = b - a; float m = d.magnitude; return m <= step || m == 0 ? b : a + d / m * step; }
         public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);

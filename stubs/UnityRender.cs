@@ -105,6 +105,7 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
+        public Rect textureRect => rect;
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
@@ -117,6 +118,7 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public static Font CreateDynamicFontFromOSFont(string name, int size) => new Font(name);
+        public static Font CreateDynamicFontFromOSFont(string[] names, int size) => new Font(names.FirstOrDefault());
         public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
         public Material material { get; set; }
     }
@@ -127,6 +129,9 @@ namespace UnityEngine
         public int[] triangles { get; set; } = new int[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
+        public Color32[] colors32 { get => colors.Select(c => (Color32)c).ToArray(); set => colors = value.Select(c => (Color)c).ToArray(); }
+        public int subMeshCount => triangles.Length > 0 ? 1 : 0;
+        public uint GetIndexCount(int submesh) => submesh == 0 ? (uint)triangles.Length : 0;
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Bounds bounds { get; set; }
         public int vertexCount => vertices.Length;
@@ -157,6 +162,31 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        MaterialPropertyBlock block;
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties; }
+        public void GetPropertyBlock(MaterialPropertyBlock properties) { if (block != null) properties.CopyFrom(block); }
+    }
+    public class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
+        public void SetColor(string name, Color value) { colors[name] = value; }
+        public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
+        internal void CopyFrom(MaterialPropertyBlock other) { foreach (var kv in other.colors) colors[kv.Key] = kv.Value; }
+    }
+    public static class SortingLayer
+    {
+        /// <summary>Layers are ordered by their id in this stand-in.</summary>
+        public static int GetLayerValueFromID(int id) => id;
+    }
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>();
+    }
+    /// <summary>No asset bundles exist outside the game; LoadAsset finds nothing.</summary>
+    public class AssetBundle : Object
+    {
+        public string[] GetAllAssetNames() => new string[0];
+        public T LoadAsset<T>(string name) where T : Object => null;
     }
 
     public enum SpriteDrawMode { Simple, Sliced, Tiled }
@@ -231,19 +261,31 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public bool emitting { get; set; } = true;
+        public float minVertexDistance { get; set; } = .1f;
+        public int numCapVertices { get; set; }
         public void Clear() { }
     }
 
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box, Circle = 10, Edge = 12 }
+    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
+        /// <summary>Particles emitted so far (no simulation: a count the host and tests can read).</summary>
+        public int emitted { get; private set; }
         public void Play() { isPlaying = true; }
         public void Play(bool children) { isPlaying = true; }
         public void Stop() { isPlaying = false; }
         public void Stop(bool children) { isPlaying = false; }
         public void Clear() { }
-        public void Emit(int count) { }
+        public void Emit(int count) { emitted += count; }
+        public void Emit(EmitParams emitParams, int count) { emitted += count; }
         public MainModule main => new MainModule(this);
+        public ShapeModule shape { get; } = new ShapeModule();
+        public EmissionModule emission { get; } = new EmissionModule();
+        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
         public struct MainModule
         {
             readonly ParticleSystem owner;
@@ -255,10 +297,19 @@ namespace UnityEngine
             public bool loop { get => owner.looping; set => owner.looping = value; }
             public float duration { get => owner.duration; set => owner.duration = value; }
             public int maxParticles { get => owner.maxParticles; set => owner.maxParticles = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => owner.space; set => owner.space = value; }
+            public bool playOnAwake { get => owner.playOnAwake; set => owner.playOnAwake = value; }
+            public ParticleSystemStopAction stopAction { get => owner.stopAction; set => owner.stopAction = value; }
         }
-        MinMaxGradient color; MinMaxCurve size, lifetime, speed; bool looping; float duration; int maxParticles;
-        public struct MinMaxCurve { public float constant; public MinMaxCurve(float c) { constant = c; } public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c); }
-        public struct MinMaxGradient { public Color color; public MinMaxGradient(Color c) { color = c; } public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c); }
+        MinMaxGradient color; MinMaxCurve size, lifetime, speed; bool looping, playOnAwake = true; float duration; int maxParticles;
+        ParticleSystemSimulationSpace space; ParticleSystemStopAction stopAction;
+        public struct MinMaxCurve { public float constant, constantMin, constantMax; public MinMaxCurve(float c) { constant = constantMin = constantMax = c; } public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; constant = max; } public static implicit operator MinMaxCurve(float c) => new MinMaxCurve(c); }
+        public struct MinMaxGradient { public Color color, colorMin, colorMax; public Gradient gradient; public MinMaxGradient(Color c) { color = colorMin = colorMax = c; gradient = null; } public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = color = max; gradient = null; } public MinMaxGradient(Gradient g) { gradient = g; color = colorMin = colorMax = g.Evaluate(0); } public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c); public static implicit operator MinMaxGradient(Gradient g) => new MinMaxGradient(g); }
+        public class ShapeModule { public ParticleSystemShapeType shapeType { get; set; } public float radius { get; set; } = 1f; public float arc { get; set; } = 360f; }
+        public class EmissionModule { Burst[] bursts = new Burst[0]; public bool enabled { get; set; } = true; public MinMaxCurve rateOverTime { get; set; } = 10f; public void SetBursts(Burst[] b) { bursts = b; } public int burstCount => bursts.Length; }
+        public class ColorOverLifetimeModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } }
+        public struct Burst { public float time; public short count; public Burst(float time, short count) { this.time = time; this.count = count; } }
+        public struct EmitParams { public Vector3 position { get; set; } public Vector3 velocity { get; set; } public Color32 startColor { get; set; } public float startSize { get; set; } public float startLifetime { get; set; } public float rotation { get; set; } }
     }
 
     public sealed class AudioClip : Object
@@ -379,6 +430,19 @@ namespace UnityEngine
         internal virtual bool Overlaps(Vector2 point, float radius) => false;
         public bool OverlapPoint(Vector2 p) => Overlaps(p, 0f);
         public Vector2 ClosestPoint(Vector2 p) => Center + Vector2.ClampMagnitude(p - Center, Extents.magnitude);
+        /// <summary>Fills the contacts with the solid colliders this one overlaps; returns how many.</summary>
+        public int GetContacts(ContactPoint2D[] contacts)
+        {
+            int n = 0; float reach = Extents.magnitude;
+            foreach (var other in Object.FindObjectsOfType<Collider2D>())
+            {
+                if (n >= contacts.Length) break;
+                if (other == this || !other.enabled || other.isTrigger || !other.Overlaps(Center, reach)) continue;
+                var point = other.ClosestPoint(Center); var normal = (Center - point).normalized;
+                contacts[n++] = new ContactPoint2D { point = point, normal = normal, collider = other, otherCollider = this };
+            }
+            return n;
+        }
     }
     public class CircleCollider2D : Collider2D
     {

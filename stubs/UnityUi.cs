@@ -159,6 +159,7 @@ namespace UnityEngine.UI
         public SubmitEvent onValueChanged { get; set; } = new SubmitEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public string text { get => t; set { t = value ?? ""; onValueChanged.Invoke(t); } }
+        public void SetTextWithoutNotify(string value) { t = value ?? ""; }
     }
     public class LayoutElement : UIBehaviour
     {
