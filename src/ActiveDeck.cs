@@ -23,12 +23,12 @@ namespace CyroTix
 		internal bool Ready => string.IsNullOrEmpty(Reason);
 		internal readonly float RepeatTime;
 		internal readonly int Repeats;
-		internal AbilityAvailability(string reason, float wait = 0f, int repeats = 0, float repeatTime = 0f)
+		internal AbilityAvailability(string reason = "", float wait = 0f, int repeats = 0, float repeatWindow = 0f)
 		{
 			this.Reason = reason;
 			this.Wait = wait;
 			this.Repeats = repeats;
-			this.RepeatTime = repeatTime;
+			this.RepeatTime = repeatWindow;
 		}
 		/// <summary>
 		/// Ready with repeats shows the count and repeat time, ready without shows the ready text;

@@ -130,14 +130,14 @@ namespace CyroTix
         /// by the version string, so a stamp left by an earlier master no longer matches after the
         /// master changes.
         /// </summary>
-        private static string HostStamp => $"{PhotonNetwork.MasterClient?.ActorNumber}/{Plugin.VersionString}";
+        private static string HostStamp => $"{PhotonNetwork.MasterClient?.ActorNumber}/{Plugin.Version}";
         private static bool PrivateRoom => Plugin.Online && !PhotonNetwork.CurrentRoom.IsVisible;
         private static bool Announced => PrivateRoom && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(RoomFlag, out var stamp) && stamp is string s && s == HostStamp;
         /// <summary>
         /// Every entry in PlayerList must carry the client flag. One player without it, or with
         /// another version, makes this false and blocks the terminal.
         /// </summary>
-        private static bool CompatibleRoom => Plugin.Online && PhotonNetwork.PlayerList.All(p => p.CustomProperties.TryGetValue(ClientFlag, out var v) && Plugin.VersionString.Equals(v));
+        private static bool CompatibleRoom => Plugin.Online && PhotonNetwork.PlayerList.All(p => p.CustomProperties.TryGetValue(ClientFlag, out var v) && Plugin.Version.Equals(v));
 
         private void OnEnable()
         {
@@ -164,9 +164,9 @@ namespace CyroTix
                 var me = PhotonNetwork.LocalPlayer;
                 // The property is written only when it is missing or differs, which avoids sending
                 // a network update every handshake.
-                if (!me.CustomProperties.TryGetValue(ClientFlag, out var f) || !Plugin.VersionString.Equals(f))
+                if (!me.CustomProperties.TryGetValue(ClientFlag, out var f) || !Plugin.Version.Equals(f))
                 {
-                    me.SetCustomProperties(new Hashtable { { ClientFlag, Plugin.VersionString } });
+                    me.SetCustomProperties(new Hashtable { { ClientFlag, Plugin.Version } });
                 }
                 if (PhotonNetwork.IsMasterClient)
                 {

@@ -86,6 +86,7 @@ static Texture2D pixel;static Sprite bar;
 internal static Sprite Bar{get{if(bar)return bar;pixel=new Texture2D(1,1);pixel.SetPixel(0,0,Color.white);pixel.Apply();return bar=Sprite.Create(pixel,new Rect(0,0,1,1),Vector2.one*.5f,1);}}
 internal static void Dispose(){if(bar)Object.Destroy(bar);if(pixel)Object.Destroy(pixel);}
 }
+#if ROSTER_ALLIES // AllyShot and this older AllyBulletInterceptor belong to the roster BattleAlly (BattleAlly.2.cs), which stays out; AllyBulletInterceptor.cs is the current interceptor.
 public sealed class AllyShot:MonoBehaviour
 {
 Player owner;Ability hero;Vector2 velocity;float power,until;int point;bool explosive,arcing;Color tint;
@@ -135,3 +136,4 @@ static readonly System.Action<ProjectileHit> DestroyRound=HarmonyLib.AccessTools
 /// </summary>
 static bool Prefix(RayCastTrail __instance,Vector3 ___lastPos){if(!Combat.Active||!BattleAlly.Any)return true;var hit=__instance.GetComponent<ProjectileHit>();if(!hit||!Combat.Alive(hit.ownPlayer)||!BattleAlly.Sweep(hit.ownPlayer,___lastPos,__instance.transform.position,hit.damage))return true;DestroyRound(hit);return false;}
 }
+#endif

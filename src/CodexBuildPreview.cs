@@ -22,7 +22,7 @@ namespace CyroTix
     {
         internal readonly HashSet<Ability> Owned;
         internal readonly Combination[] Combinations;
-        internal readonly (Combination Rule, int Present, int Rank)[] Ordered;
+        internal readonly (Combination Rule, int Count, int Stage)[] Ordered;
         private readonly HashSet<Ability> completes;
         /// <summary>
         /// Both are indexed by Progression faction: legacyCopies counts every copy in the input,
@@ -64,7 +64,7 @@ namespace CyroTix
                 .ToArray();
             // Enabled rules missing exactly one card add that card to completes, which backs
             // CanComplete; secret rules count too.
-            completes = new HashSet<Ability>(Ordered.Where(row => row.Rule.Enabled && row.Present == row.Rule.Required.Length - 1)
+            completes = new HashSet<Ability>(Ordered.Where(row => row.Rule.Enabled && row.Count == row.Rule.Required.Length - 1)
                 .SelectMany(row => row.Rule.Required).Where(id => !Owned.Contains(id)));
         }
         private static IEnumerable<Combination> VisibleCombinations()

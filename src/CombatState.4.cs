@@ -65,7 +65,7 @@ namespace CyroTix
             // Random.Range with integer bounds excludes the upper bound, so (0, 2) gives an even
             // split between two kinds. The Trazyn branch casts 3 to 6 to AllyKind, so it depends
             // on the enum's numeric order.
-            if (id == Ability.Yarrick) kind = UnityEngine.Random.Range(0, 2) == 0 ? AllyKind.Grenadier : AllyKind.Scarab;
+            if (id == Ability.Yarrick) kind = UnityEngine.Random.Range(0, 2) == 0 ? AllyKind.Krieg : AllyKind.Cadian;
             else if (id == Ability.Swarmlord) kind = AllyKind.Gaunt;
             else if (id == Ability.Trazyn) kind = (AllyKind)UnityEngine.Random.Range(3, 7);
             else if (id == Ability.Shadowsun) kind = AllyKind.GunDrone;

@@ -8,6 +8,7 @@
  * reads.
  */
 using System;
+using ExitGames.Client.Photon;
 using System.Collections.Generic;
 using System.Linq;
 using Photon.Pun;

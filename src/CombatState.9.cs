@@ -32,7 +32,7 @@ namespace CyroTix {
             Vector2 origin = this.transform.position;
             Vector2 aim = Aim;
             Vector2 hand = AimPoint(origin, 16);
-            if (action == AbilityAction.Movement) {
+            if (action == AbilityAction.Primary) {
                 if (DarkPhase == 2) {
                     // Releasing a stored decree returns early, so it starts no cooldown and feeds
                     // no worship.
@@ -213,10 +213,10 @@ namespace CyroTix {
             switch (rule.Power) {
                 // Places three decoys 1.9 units out at -80, 0 and 80 degrees from the aim.
                 case Power.Mirage: Mode(id, rule); HeroVisuals.Attach(id, this.Player, 14, 2); for (int i = 0; i < 3; i++) Summon(id, ActorRole.Decoy, ForwardPoint(here, Quaternion.Euler(0, 0, i * 80 - 80) * aim, 1.9f), i, rule.Duration); return true;
-                case Power.Dance: Mode(id, rule, components: 3); return true;
+                case Power.Dance: Mode(id, rule, shots: 3); return true;
                 case Power.Mist: Zone(id, rule, ahead, aim, .65f, 8); for (int i = 0; i < 3; i++) Summon(id, ActorRole.Decoy, ahead, i, rule.Duration); return true;
                 case Power.Encore: for (int i = -1; i <= 1; i++) Beam(id, here, Quaternion.Euler(0, 0, i * 16) * aim, rule.Range, .43f, rule.Damage, 7); return true;
-                case Power.Mutant: Mode(id, rule, .12f, speed: 1.22f); Zone(id, rule, here, aim, .85f, 7); return true;
+                case Power.Mutant: Mode(id, rule, .12f, movement: 1.22f); Zone(id, rule, here, aim, .85f, 7); return true;
                 // The strikes read the transform after Move, so they land at the new position,
                 // 0.16 seconds apart.
                 case Power.Arena: Move(TravelPoint(here, aim, 10 + rule.Range)); for (int i = 0; i < 3; i++) Schedule(id, .16f * i, (Vector2)this.transform.position, aim, 2.45f, rule.Damage, false); return true;
@@ -231,7 +231,7 @@ namespace CyroTix {
                 // first spot where Move succeeds. It gives up below 1 unit.
                 case Power.Ghost: for (float t = rule.Range; t >= 1; t -= .65f) { Vector2 free = ForwardPoint(here, aim, t); if (!Move(free)) continue; HeroVisuals.Emit(id, here, free, 1, .38f); Burst(id, free, 3.1f, rule.Damage, 11); return true; } return false;
                 case Power.Turret: Zone(id, rule, ahead, aim, .85f, 7); return true;
-                case Power.Dread: Mode(id, rule, .18f, speed: 1.4f); return true;
+                case Power.Dread: Mode(id, rule, .18f, movement: 1.4f); return true;
                 case Power.ShadowDrones: Mode(id, rule, .15f); HeroVisuals.Attach(id, this.Player, 14, rule.Duration); return true;
                 case Power.BloodDance: for (int i = 0; i < 3; i++) Schedule(id, i * .32f, here, aim, rule.Range, rule.Damage, true); return true;
                 default: return false;

@@ -259,7 +259,7 @@ namespace CyroTix
             if (!HeroRules.TryGet(id, out HeroRule rule)) return "";
             // Summoning heroes show their ally ability on Main. Their rule label moves to
             // Secondary instead (see below).
-            if (action == AbilityAction.Main) return MainSummons(id) ? AllyAbilityName(id) : rule.Label;
+            if (action == AbilityAction.Primary) return MainSummons(id) ? AllyAbilityName(id) : rule.Label;
             // For gods, the ultimate appears only while DivineDraft.Ultimates is on. Other heroes
             // look up the BattleSystems.Ultimates table and get an empty name if they have no
             // entry.
@@ -315,7 +315,7 @@ namespace CyroTix
             if (id == Ability.DarkKing && action != AbilityAction.Hero) return DarkRemaining(action);
             if (id == Ability.HorusAscended && action == AbilityAction.Absolute)
                 return Mathf.Max(0f, ascensionExtraReady - Now);
-            if (action == AbilityAction.Main) return MainSummons(id) ? AllyRemaining(id) : Cooldown(id);
+            if (action == AbilityAction.Primary) return MainSummons(id) ? AllyRemaining(id) : Cooldown(id);
             if (SignatureOn(id, action)) return Mathf.Max(0f, signatureReady[(int)id] - Now);
             if (action == AbilityAction.Special) return Mathf.Max(0f, specialReady[(int)id] - Now);
             // A summoning hero's Secondary slot runs on the rule cooldown that Main uses for other
@@ -345,7 +345,7 @@ namespace CyroTix
                 return true;
             // Because && binds tighter than ||, the Khorne exclusion applies only to the GodDance
             // power. Flight and the other listed powers repeat for any hero.
-            return action == AbilityAction.Main && (rule.Flight || rule.Power == Power.Fate
+            return action == AbilityAction.Primary && (rule.Flight || rule.Power == Power.Fate
                 || rule.Power == Power.Dance || rule.Power == Power.GodDance && id != Ability.Khorne
                 || rule.Power == Power.GodBlink || rule.Power == Power.Portal);
         }

@@ -583,7 +583,9 @@ namespace CyroTix
         GodFlight,
         GodRune,
         GodOrbit,
-        GodPurge
+        GodPurge,
+        LordFear,
+        LordScorn
     }
 
     /// <summary>
@@ -640,7 +642,8 @@ namespace CyroTix
         Pierce,
         Shock,
         Decay,
-        Rattle
+        Rattle,
+        StatusAoE
     }
 
     /// <summary>

@@ -330,7 +330,7 @@ internal static class Progression {
     internal static readonly HashSet<Ability> Evolves = new HashSet<Ability> { Ability.Bolter, Ability.TerminatorArmor, Ability.Necrodermis, Ability.Dakka, Ability.Plasma, Ability.ShurikenCatapult,
         Ability.PulseCarbine, Ability.ArcRifle, Ability.SacredFlamer, Ability.Chitin, Ability.Warp, Ability.Sanguinius, Ability.Magnus, Ability.Mortarion,
         Ability.Ghazghkull, Ability.Imotekh, Ability.SilentKing, Ability.Farsight, Ability.Eldrad, Ability.Cawl, Ability.Celestine, Ability.Yarrick };
-    internal static readonly (Ability a, Ability b, string ru, string en)[] Pairs = {
+    internal static readonly (Ability A, Ability B, string ru, string en)[] Pairs = {
         (Ability.Sanguinius, Ability.Dante, "Крылья Баала", "Wings of Baal"), (Ability.Magnus, Ability.Ahriman, "Архив Просперо", "Prospero Archive"),
         (Ability.Mortarion, Ability.Typhus, "Завет чумы", "Plague Covenant"), (Ability.Ghazghkull, Ability.Grotsnik, "Орочья сварка", "Ork Engineering"),
         (Ability.Trazyn, Ability.Imotekh, "Династический архив", "Dynastic Archive"), (Ability.Yarrick, Ability.Guilliman, "Оборона Империума", "Imperial Defence") };
@@ -338,7 +338,7 @@ internal static class Progression {
     /// counts holds one entry per faction number in Factions order; a longer array throws inside
     /// the loop. Only three or more cards of a faction unlock its bonuses, and five add the extras.
     /// </summary>
-    internal static (float hp, float damage, float rate, float speed, float regen, float definition) Bonuses(HashSet<Ability> ids, int[] counts) {
+    internal static (float Health, float Damage, float Rate, float Movement, float Heal, float Jump) Bonuses(HashSet<Ability> ids, int[] counts) {
         float hp = 0, damage = 0, rate = 0, speed = 0, regen = 0, definition = 0;
         if (Plugin.FactionSynergy) {
             for (int i = 0; i < counts.Length; i++) if (counts[i] >= 3) {

@@ -43,8 +43,8 @@ namespace CyroTix
                 // Keep native visuals that belong to nested hit effects or remote-controlled parts.
                 foreach (var sprite in projectile.GetComponentsInChildren<SpriteRenderer>())
                     if (!KeepNativeSurface(projectile, sprite)) sprite.enabled = false;
-                foreach (var trail in projectile.GetComponentsInChildren<TrailRenderer>())
-                    if (!KeepNativeSurface(projectile, trail)) trail.enabled = false;
+                foreach (var nativeTrail in projectile.GetComponentsInChildren<TrailRenderer>())
+                    if (!KeepNativeSurface(projectile, nativeTrail)) nativeTrail.enabled = false;
             }
 
             // Parenting with worldPositionStays false puts the root at the projectile's origin, so
