@@ -277,6 +277,21 @@ namespace CyroTix
         /// The pre-increment makes every fourth call return true: the 4th, the 8th, and so on.
         /// </summary>
         internal bool CountScrapShot() { return ++scrapShots % 4 == 0; }
+        private float scrapHeldUntil, scrapCatchReady;
+        /// <summary>
+        /// Scrap Plate: a blocked enemy projectile is caught at most once every 2 s and held for 5 s.
+        /// </summary>
+        internal void CatchScrap()
+        {
+            if (!Has(Ability.Scrap) || Time.time < scrapCatchReady) return;
+            scrapCatchReady = Time.time + 2f; scrapHeldUntil = Time.time + 5f;
+        }
+        /// <summary>The next enemy hit while scrap is held fires it back for 12 bonus damage.</summary>
+        internal void ReleaseScrap(Player target)
+        {
+            if (Time.time >= scrapHeldUntil || !Combat.Enemy(Player, target)) return;
+            scrapHeldUntil = 0f; Combat.Bonus(Player, target, 12f, Ability.Scrap);
+        }
 
         /// <summary>
         /// Unlike SelectHero, this resets the slot without any per-hero cleanup or broadcast, but

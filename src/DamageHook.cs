@@ -54,6 +54,7 @@ namespace CyroTix
                 && damagingPlayer.GetComponent<CombatState>() is CombatState attacker)
             {
                 attacker.ChargeAge(applied);
+                if (!Combat.Secondary) attacker.ReleaseScrap(state.Player);
                 // Worship gain is 0.0006 per point, capped at 0.12: 100 damage gives 0.06, and 200
                 // or more gives 0.12.
                 if (applied > 0f) attacker.FeedWorship(Mathf.Min(.12f, applied * .0006f));

@@ -227,8 +227,19 @@ namespace CyroTix
         /// Count is not an ability: its value equals the number of members above it, 207 here, so
         /// it bounds the real abilities only while new members are inserted before it.
         /// </summary>
-        Count
+        Count,
+        /// <summary>Ekrund has no card in this version; standing after Count keeps the 207 numbers.</summary>
+        Ekrund
     }
+
+    /// <summary>The Dark King's phases, as CombatState.DarkPhase numbers them from 1.</summary>
+    internal enum DarkPhase { Interdict = 1, Decree, Reversal }
+
+    /// <summary>The Dark Age hero's forms, as CombatState.TechnologyForm numbers them from 1.</summary>
+    internal enum TechnologyForm { Civilized = 1, Networked, Unchained }
+
+    /// <summary>The Draft/Preset entry: 0 balanced, 1 legends, 2 gods, 3 own percentages.</summary>
+    internal enum DrawDistribution { Balanced, Legends, Gods, Custom }
 
     /// <summary>
     /// Primary is 0 and so is the value of an unset field of this type; Evolution, last, is 6.

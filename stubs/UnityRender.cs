@@ -286,6 +286,9 @@ namespace UnityEngine
         public ShapeModule shape { get; } = new ShapeModule();
         public EmissionModule emission { get; } = new EmissionModule();
         public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
+        public ToggleModule collision { get; } = new ToggleModule();
+        public ToggleModule trigger { get; } = new ToggleModule();
+        public class ToggleModule { public bool enabled { get; set; } }
         public struct MainModule
         {
             readonly ParticleSystem owner;

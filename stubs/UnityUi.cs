@@ -159,7 +159,6 @@ namespace UnityEngine.UI
         public SubmitEvent onValueChanged { get; set; } = new SubmitEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public string text { get => t; set { t = value ?? ""; onValueChanged.Invoke(t); } }
-        public void SetTextWithoutNotify(string value) { t = value ?? ""; }
     }
     public class LayoutElement : UIBehaviour
     {
@@ -311,6 +310,7 @@ namespace TMPro
         public SubmitEvent onValueChanged { get; set; } = new SubmitEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public string text { get => t; set { t = value ?? ""; onValueChanged.Invoke(t); } }
+        public void SetTextWithoutNotify(string value) { t = value ?? ""; }
         public TMP_Text textComponent { get; set; }
         public int characterLimit { get; set; }
     }
