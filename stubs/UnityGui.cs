@@ -195,7 +195,10 @@ namespace UnityEngine
         public static bool Toggle(Rect r, bool value, string text) { Record("[toggle]", (value ? "[x] " : "[ ] ") + text); return Clicked(text) ? !value : value; }
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Toggle(r, value, text);
         public static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style) => Toggle(r, value, content?.text);
-        public static string TextField(Rect r, string text) { Record("[field]", text); return text; }
+        static string typed;
+        /// <summary>The next text field drawn takes this text, as typing into the focused field does.</summary>
+        public static void Type(string text) => typed = text;
+        public static string TextField(Rect r, string text) { if (typed != null) { text = typed; typed = null; } Record("[field]", text); return text; }
         public static string TextField(Rect r, string text, GUIStyle style) => TextField(r, text);
         public static string TextField(Rect r, string text, int max, GUIStyle style) => TextField(r, text);
         public static string TextArea(Rect r, string text) { Record("[field]", text); return text; }
