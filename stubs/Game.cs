@@ -25,6 +25,11 @@ public class Player : MonoBehaviour
     }
     public void AssignPlayerID(int id) => playerID = id;
     public void AssignTeamID(int id) => teamID = id;
+    /// <summary>The ids travel in the body's instantiation data: player id first, then team id.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReadPlayerID() { var d = data ? data.view?.InstantiationData : null; if (d != null && d.Length > 0) playerID = (int)d[0]; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReadTeamID() { var d = data ? data.view?.InstantiationData : null; if (d != null && d.Length > 1) teamID = (int)d[1]; }
 }
 
 public class PlayerManager : MonoBehaviour
@@ -195,7 +200,8 @@ public class Gun : MonoBehaviour
     public float sinceAttack = 10f, currentCharge;
     public Holdable holdable;
     public void ResetStats() { damage = projectileSpeed = reloadTime = knockback = multiplySpread = attackSpeedMultiplier = recoilMuiltiplier = 1f; attackSpeed = 0.3f; ammo = 0; objectsToSpawn = new ObjectsToSpawn[0]; }
-    public bool IsReady(float readuIn = 0f) => sinceAttack >= attackSpeed * attackSpeedMultiplier - readuIn;
+    public float usedCooldown { [MethodImpl(MethodImplOptions.NoInlining)] get => attackSpeed * attackSpeedMultiplier; }
+    public bool IsReady(float readuIn = 0f) => sinceAttack >= usedCooldown - readuIn;
     /// <summary>Fires one projectile (per numberOfProjectiles) along the aim, as pulling the trigger does.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Attack(float charge, bool forceAttack = false, float damageM = 1f, float recoilMultiplier = 1f, bool useAmmo = true)
@@ -255,7 +261,9 @@ public class Block : MonoBehaviour
     public bool blockedThisFrame, delayOtherActions;
     public List<GameObject> objectsToSpawn = new List<GameObject>();
     public Action<BlockTrigger.BlockTriggerType> BlockAction, BlockActionEarly, FirstBlockActionThatDelaysOthers, SuperFirstBlockAction, BlockRechargeAction;
-    public static bool blocked;
+    /// <summary>Called when a projectile is stopped by this block.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void blocked(GameObject projectile, Vector3 forward, Vector3 hitPos) { blockedThisFrame = true; }
     public Collider2D collider => GetComponent<Collider2D>();
     public Vector3 point => transform.position;
     public void ResetStats() { cdMultiplier = 1f; cdAdd = 0; additionalBlocks = 0; objectsToSpawn.Clear(); }
@@ -320,6 +328,9 @@ public class CardChoice : MonoBehaviour
     public CardInfo[] cards = new CardInfo[0];
     public bool IsPicking;
     public int pickrID = -1;
+    public enum PickerType { Team, Player }
+    PickerType pickerType = PickerType.Player;
+    List<GameObject> spawnedCards = new List<GameObject>();
     public Player PickingPlayer => PlayerManager.instance ? PlayerManager.instance.GetPlayerWithID(pickrID) : null;
     void Awake() { instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -331,7 +342,7 @@ public class CardChoice : MonoBehaviour
     {
         pickrID = picker.playerID; IsPicking = true; var offered = new List<CardInfo>();
         for (int i = 0; i < count * 20 && offered.Count < count; i++) { var c = GetRanomCard()?.GetComponent<CardInfo>(); if (c && !offered.Contains(c)) offered.Add(c); }
-        IsPicking = false; return offered;
+        spawnedCards = offered.Select(c => c.gameObject).ToList(); IsPicking = false; return offered;
     }
     /// <summary>Gives the card to the player, as picking it does.</summary>
     public static void Give(Player player, CardInfo card)
@@ -393,16 +404,25 @@ public class ProjectileHit : MonoBehaviour
         if (target && !playersHit.Contains(target))
         {
             playersHit.Add(target); var data = target.GetComponent<CharacterData>();
-            if (data.block.IsBlocking() && !unblockable) { data.block.blockedDamage += damage; data.block.BlockAction?.Invoke(BlockTrigger.BlockTriggerType.Default); Block.blocked = true; }
+            if (data.block.IsBlocking() && !unblockable) { data.block.blockedDamage += damage; data.block.BlockAction?.Invoke(BlockTrigger.BlockTriggerType.Default); data.block.blocked(gameObject, GetComponent<MoveTransform>() ? GetComponent<MoveTransform>().velocity : Vector3.zero, hit.point); }
             else { Vector2 dir = ((Vector2)GetComponent<MoveTransform>().velocity).normalized; target.CallTakeDamage(dir * damage * dealDamageMultiplierr, hit.point, ownWeapon, ownPlayer); ownPlayer?.data.stats.DealtDamage(dir * damage, false, data.player); }
         }
-        deathAction?.Invoke(); Destroy(gameObject);
+        deathAction?.Invoke(); DestroyMe();
     }
+    [MethodImpl(MethodImplOptions.NoInlining)] void DestroyMe() { Destroy(gameObject); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_DoHit(Vector2 hitPoint, Vector2 hitNormal, Vector2 vel, int viewID = -1, int colliderID = -1, bool wasBlocked = false) { }
     public void AddHitAction(Action a) => hitAction += _ => a();
 }
-public class RayCastTrail : MonoBehaviour { public LayerMask mask; public float size, extraSize; public int teamID; [MethodImpl(MethodImplOptions.NoInlining)] public void MoveRay() { } }
+public class RayCastTrail : MonoBehaviour
+{
+    public LayerMask mask; public float size, extraSize; public int teamID;
+    Vector3 lastPos;
+    void Start() { lastPos = transform.position; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void MoveRay() { }
+    /// <summary>Follows the round: lastPos is where it stood the frame before.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] void Update() { MoveRay(); lastPos = transform.position; }
+}
 public class SpawnedAttack : MonoBehaviour { public Player spawner; public int attackLevel; public float attackID; public bool IsMine() => !spawner || spawner.data.view.IsMine; public void SetColor(Color c) { } }
 public class RayHitEffect : MonoBehaviour { }
 public class SyncProjectile : MonoBehaviour { public bool active = true; }
@@ -414,7 +434,12 @@ public class ChildRPC : MonoBehaviour
 public class ForceMultiplier : MonoBehaviour { public float multiplier = 1f; }
 public class Collider : Component { public bool enabled { get; set; } = true; }
 public class Holding : MonoBehaviour { public Holdable holdable; }
-public class HoldingObject : MonoBehaviour { public Holding holder; public Player player; }
+public class HoldingObject : MonoBehaviour
+{
+    public Holding holder; public Player player;
+    /// <summary>Keeps the held object at its holder.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] void Update() { if (holder) transform.position = holder.transform.position; }
+}
 public class ParticleSystemRenderer : Renderer { public ParticleSystemRenderMode renderMode { get; set; } public float lengthScale { get; set; } = 2f; public float velocityScale { get; set; } }
 
 public class BounceEffectRetarget : MonoBehaviour
@@ -424,8 +449,12 @@ public class BounceEffectRetarget : MonoBehaviour
     public Player FindTarget(HitInfo hit) => PlayerManager.instance.players.Where(p => !p.data.dead).OrderBy(p => ((Vector2)p.transform.position - hit.point).sqrMagnitude).FirstOrDefault();
 }
 public class CardBar : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] public void ClearBar() { } }
-public class CardInfoDisplayer : MonoBehaviour { }
-public class CardVisuals : MonoBehaviour { public bool isSelected; [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeSelected(bool selected) { isSelected = selected; } }
+public class CardInfoDisplayer : MonoBehaviour
+{
+    public string shown = "";
+    [MethodImpl(MethodImplOptions.NoInlining)] public void DrawCard(CardInfoStat[] stats, string cardName, string description = "", Sprite image = null, bool charge = false) { shown = cardName + ": " + description; }
+}
+public class CardVisuals : MonoBehaviour { public bool isSelected; [MethodImpl(MethodImplOptions.NoInlining)] void Start() { isSelected = false; } [MethodImpl(MethodImplOptions.NoInlining)] public void ChangeSelected(bool selected) { isSelected = selected; } }
 public class CharacterCreatorItemLoader : MonoBehaviour
 {
     public static CharacterCreatorItemLoader instance;
@@ -435,9 +464,32 @@ public class CharacterCreatorItemLoader : MonoBehaviour
 }
 public class CharacterItem : MonoBehaviour { public CharacterItemType itemType; public Sprite sprite; public float scale = 1f; }
 public enum CharacterItemType { Eyes, Mouth, Detail }
-public class CharacterSelectionMenu : MonoBehaviour { }
-public class Empower : MonoBehaviour { }
-public class EmpowerStopBlockObjectFollow : MonoBehaviour { }
+public class CharacterSelectionMenu : MonoBehaviour
+{
+    public readonly List<Player> joined = new List<Player>();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void PlayerJoined(Player joinedPlayer) { joined.Add(joinedPlayer); }
+}
+public class Empower : MonoBehaviour
+{
+    Block block; Gun gun; HealthHandler health; public bool empowered; public float dmgMultiplier = 2f;
+    /// <summary>A block empowers the next shot; a revive clears it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] void Start()
+    {
+        var data = GetComponentInParent<CharacterData>(); block = data.block; gun = data.weaponHandler.gun; health = data.healthHandler;
+        health.reviveAction += ResetEmpower; gun.ShootPojectileAction += Attack; block.BlockAction += Block;
+    }
+    void ResetEmpower() { empowered = false; }
+    void Attack(GameObject projectile) { if (!empowered) return; empowered = false; var hit = projectile.GetComponent<ProjectileHit>(); if (hit) hit.damage *= dmgMultiplier; }
+    void Block(BlockTrigger.BlockTriggerType trigger) { empowered = true; }
+    [MethodImpl(MethodImplOptions.NoInlining)] void OnDestroy() { if (health) health.reviveAction -= ResetEmpower; if (gun) gun.ShootPojectileAction -= Attack; if (block) block.BlockAction -= Block; }
+}
+public class EmpowerStopBlockObjectFollow : MonoBehaviour
+{
+    Block block; bool follow = true;
+    [MethodImpl(MethodImplOptions.NoInlining)] void Start() { block = GetComponentInParent<Block>(); if (block) block.BlockAction += Stop; }
+    void Stop(BlockTrigger.BlockTriggerType trigger) { follow = false; }
+    [MethodImpl(MethodImplOptions.NoInlining)] void OnDestroy() { if (block) block.BlockAction -= Stop; }
+}
 public class EscapeMenuHandler : MonoBehaviour { public static bool isEscMenu; [MethodImpl(MethodImplOptions.NoInlining)] void Update() { } }
 public class GM_ArmsRace : MonoBehaviour
 {
@@ -479,9 +531,14 @@ public class RayHitDrill : MonoBehaviour { }
 public class TrickShot : MonoBehaviour { }
 public class ReflectEvent : MonoBehaviour { }
 public class GM_Test : MonoBehaviour { [MethodImpl(MethodImplOptions.NoInlining)] public void PlayerDied(Player killedPlayer, int playersAlive) { } }
-public class MenuControllerHandler : MonoBehaviour { public enum MenuControl { Mouse, Controller, Unassigned } public static MenuControl menuControl; }
+public class MenuControllerHandler : MonoBehaviour
+{
+    public enum MenuControl { Mouse, Controller, Unassigned } public static MenuControl menuControl;
+    /// <summary>Any mouse click hands the menus to the mouse.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] void Update() { if (Input.GetMouseButtonDown(0)) menuControl = MenuControl.Mouse; }
+}
 public class OutOfBoundsHandler : MonoBehaviour { CharacterData data; [MethodImpl(MethodImplOptions.NoInlining)] void Start() { data = GetComponentInParent<CharacterData>(); } }
-public class PlayerAssigner : MonoBehaviour { public static PlayerAssigner instance; }
+public class PlayerAssigner : MonoBehaviour { public static PlayerAssigner instance; List<CharacterData> players = new List<CharacterData>(); void Awake() { instance = this; } }
 public class PlayerSkin : MonoBehaviour { public Color color, backgroundColor, winText, particleEffect; }
 public class ReloadTigger : MonoBehaviour
 {

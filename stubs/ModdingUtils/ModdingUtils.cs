@@ -50,6 +50,10 @@ namespace ModdingUtils.AIMinion
 
     public static class AIMinionHandler
     {
+        // The library's handler declares 52 members before SetFace. These 48 fields stand in for the
+        // ones the plug-in never calls, so the compiler names SetFace's delayed callback
+        // <>c__DisplayClass52_0.<SetFace>b__0, the method a patch of the plug-in targets.
+        static int unusedMember0, unusedMember1, unusedMember2, unusedMember3, unusedMember4, unusedMember5, unusedMember6, unusedMember7, unusedMember8, unusedMember9, unusedMember10, unusedMember11, unusedMember12, unusedMember13, unusedMember14, unusedMember15, unusedMember16, unusedMember17, unusedMember18, unusedMember19, unusedMember20, unusedMember21, unusedMember22, unusedMember23, unusedMember24, unusedMember25, unusedMember26, unusedMember27, unusedMember28, unusedMember29, unusedMember30, unusedMember31, unusedMember32, unusedMember33, unusedMember34, unusedMember35, unusedMember36, unusedMember37, unusedMember38, unusedMember39, unusedMember40, unusedMember41, unusedMember42, unusedMember43, unusedMember44, unusedMember45, unusedMember46, unusedMember47;
         static int nextMinionId = 100;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int GetNextMinionID() => nextMinionId++;
@@ -67,10 +71,29 @@ namespace ModdingUtils.AIMinion
             if (spawner) spawner.data.GetAdditionalData().minions.Add(minion);
             if (spawner) minion.transform.position = spawner.transform.position + new Vector3(location == SpawnLocation.Owner_Left ? -2 : 2, 0, 0);
             minion.data.isPlaying = activeNow;
+            SetFace(actorID, minionId, eyeID, mouthID);
+            if (!activeNow) { var holder = new GameObject("EnableDisablePlayer"); holder.transform.SetParent(minion.transform, false); holder.AddComponent<EnableDisablePlayer>().DisablePlayer(); }
             onFinalized?.Invoke(minionId, actorID);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void RemovePlayerName(int minionID, int actorID) { var p = Utils.FindPlayer.GetPlayerWithActorAndPlayerIDs(actorID, minionID); if (p) p.name = ""; }
+        /// <summary>Dresses the minion a frame later, once its body exists on every client.</summary>
+        public static void SetFace(int actorID, int minionID, float eyeID, float mouthID)
+        {
+            EngineLoop.Later(0f, () =>
+            {
+                var minion = Utils.FindPlayer.GetPlayerWithActorAndPlayerIDs(actorID, minionID);
+                if (minion) minion.name = $"Minion {minionID} (eyes {eyeID}, mouth {mouthID})";
+            });
+        }
+        /// <summary>Sits under a minion's body and takes it out of play after a frame.</summary>
+        public class EnableDisablePlayer : MonoBehaviour
+        {
+            bool disabled;
+            public void EnablePlayer() { disabled = false; Owner().data.isPlaying = true; }
+            Player Owner() => transform.parent.GetComponent<Player>();
+            public void DisablePlayer() { EngineLoop.Later(0f, () => { if (!this) return; disabled = true; Owner().data.isPlaying = false; }); }
+        }
     }
 }
 
