@@ -89,8 +89,8 @@ namespace UnityEngine
         public GameObject(string name, params Type[] types)
         {
             this.name = name; live.Add(this);
-            AddComponentInternal(typeof(Transform), false);
-            foreach (var t in types) AddComponent(t);
+            AddComponentInternal(types.FirstOrDefault(t => typeof(Transform).IsAssignableFrom(t)) ?? typeof(Transform), false);
+            foreach (var t in types) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
@@ -109,6 +109,13 @@ namespace UnityEngine
         public Component AddComponent(Type type) => AddComponentInternal(type, true);
         Component AddComponentInternal(Type type, bool awake)
         {
+            // A RectTransform takes the place of the plain Transform, as UI objects have it.
+            if (typeof(Transform).IsAssignableFrom(type) && components.Count > 0 && components[0] is Transform old)
+            {
+                if (type.IsInstanceOfType(old)) return old;
+                var replacement = (Transform)Activator.CreateInstance(type, true); replacement.gameObject_ = this; replacement.name = name;
+                replacement.TakeOver(old); components[0] = replacement; return replacement;
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject_ = this; c.name = name; components.Add(c);
             if (awake) EngineLoop.Added(c);
@@ -133,9 +140,9 @@ namespace UnityEngine
         internal void DestroyObject()
         {
             foreach (Transform child in transform.Children.ToArray()) child.gameObject.DestroyObject();
-            foreach (var c in components.ToArray()) c.DestroyComponent();
+            foreach (var c in components.Where(c => !(c is Transform)).Reverse().ToArray()) c.DestroyComponent();
             destroyed = true; live.Remove(this);
-            transform.parent_?.children.Remove(transform);
+            transform.parent_?.children.Remove(transform); transform.destroyed = true;
         }
         internal GameObject CloneObject(Transform parent)
         {
@@ -171,8 +178,8 @@ namespace UnityEngine
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool inactive) => gameObject.GetComponentInChildren<T>(inactive);
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool inactive) => GetComponentsInChildren<T>(inactive).FirstOrDefault();
         public Component GetComponentInChildren(Type type, bool inactive) => gameObject.GetComponentsInChildren<Component>(inactive).FirstOrDefault(c => type.IsInstanceOfType(c));
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool inactive) => transform.Descendants(inactive).SelectMany(t => t.gameObject.components).Where(c => c).OfType<T>().ToArray();
@@ -195,6 +202,12 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         Vector3 localPosition_; Quaternion localRotation_ = Quaternion.identity; Vector3 localScale_ = Vector3.one;
         internal IEnumerable<Transform> Children => children.Where(c => c);
+        internal void TakeOver(Transform old)
+        {
+            parent_ = old.parent_; if (parent_ != null) parent_.children[parent_.children.IndexOf(old)] = this;
+            children.AddRange(old.children); foreach (var c in children) c.parent_ = this;
+            localPosition_ = old.localPosition_; localRotation_ = old.localRotation_; localScale_ = old.localScale_;
+        }
         internal IEnumerable<Transform> Descendants(bool inactive)
         {
             if (!inactive && !gameObject.activeInHierarchy) yield break;
