@@ -36,6 +36,7 @@ public static class HostGame
         EngineLoop.Log = line => Print(line);
         new GameObject("PlayerManager").AddComponent<PlayerManager>();
         new GameObject("CardChoice").AddComponent<CardChoice>();
+        new GameObject("PlayerAssigner").AddComponent<PlayerAssigner>();
         var mode = new GameObject("GameMode"); mode.AddComponent<PhotonView>(); mode.AddComponent<GM_ArmsRace>();
         new GameObject("TimeHandler").AddComponent<TimeHandler>();
         var cam = new GameObject("MainCamera"); cam.AddComponent<Camera>(); cam.AddComponent<MainCam>();
