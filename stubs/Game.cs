@@ -334,8 +334,9 @@ public class CardChoice : MonoBehaviour
     public Player PickingPlayer => PlayerManager.instance ? PlayerManager.instance.GetPlayerWithID(pickrID) : null;
     void Awake() { instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    GameObject GetRanomCard() => ModdingDraw(cards.Where(c => c).ToArray());
-    internal static Func<CardInfo[], GameObject> Draw;
+    GameObject GetRanomCard() => ModdingDraw(cards.Concat(CustomCard.cards).Where(c => c).Distinct().ToArray());
+    /// <summary>ModdingUtils takes over the draw, as its patch of GetRanomCard does in the game.</summary>
+    public static Func<CardInfo[], GameObject> Draw;
     static GameObject ModdingDraw(CardInfo[] pool) => Draw != null ? Draw(pool) : pool.Length == 0 ? null : pool[UnityEngine.Random.Range(0, pool.Length)].gameObject;
     /// <summary>Draws the cards offered to a player, as a pick round does.</summary>
     public List<CardInfo> Offer(Player picker, int count)

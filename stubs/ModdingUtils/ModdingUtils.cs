@@ -133,6 +133,7 @@ namespace ModdingUtils.Patches
             foreach (var c in live) { roll -= Weight(c); if (roll <= 0) return c.gameObject; }
             return live[live.Length - 1].gameObject;
         }
+        [ModuleInitializer] internal static void Install() => CardChoice.Draw = pool => OrignialGetRanomCard(pool);
         static float Weight(CardInfo c) => (RarityLib.Utils.RarityUtils.GetRarityData(c.rarity)?.relativeRarity ?? 1f) * RarityLib.Utils.RarityUtils.GetCardRarityModifier(c);
         public static Player PickingPlayer(CardChoice choice) => choice ? choice.PickingPlayer : null;
     }
