@@ -19,7 +19,7 @@ public static class HostGame
     static readonly (string command, string help)[] Help =
     {
         ("players N", "add N players, teams alternating"), ("start", "game start, point start, battle start"),
-        ("point", "point end, point start, battle start"), ("end", "point end, game end"), ("hook NAME", "fire one game-mode hook"),
+        ("point", "point end, revive, point start, battle start"), ("end", "point end, game end"), ("hook NAME", "fire one game-mode hook"),
         ("pick P CARD", "give player P the card by its registered name"), ("cards", "list registered cards"),
         ("offer P N", "draw N cards that the card choice offers player P"), ("shoot P", "player P fires"), ("block P", "player P blocks"),
         ("aim P X Y", "point player P's aim"), ("frames N", "run N frames"), ("press KEYS", "press keys, e.g. LeftControl+LeftShift+F10"),
@@ -67,7 +67,11 @@ public static class HostGame
                 for (int i = 0; i < count; i++) { int id = PlayerManager.instance.players.Count; PlayerManager.instance.SpawnPlayer(id % 2, id); Print($"player {id} on team {id % 2}"); }
                 break;
             case "start": Hooks(GameModeHooks.HookGameStart, GameModeHooks.HookPointStart, GameModeHooks.HookBattleStart); break;
-            case "point": Hooks(GameModeHooks.HookPointEnd, GameModeHooks.HookPointStart, GameModeHooks.HookBattleStart); break;
+            case "point":
+                Hooks(GameModeHooks.HookPointEnd);
+                foreach (var p in PlayerManager.instance.players.Where(p => p && p.data.dead)) p.data.healthHandler.Revive();
+                Hooks(GameModeHooks.HookPointStart, GameModeHooks.HookBattleStart);
+                break;
             case "end": Hooks(GameModeHooks.HookPointEnd, GameModeHooks.HookGameEnd); break;
             case "hook": Hooks(rest(1)); break;
             case "cards": foreach (var c in CustomCard.cards) Print($"{c.cardName} ({c.rarity})"); break;
