@@ -25,7 +25,8 @@ public static class HostGame
         ("aim P X Y", "point player P's aim"), ("frames N", "run N frames"), ("press KEYS", "press keys, e.g. LeftControl+LeftShift+F10"),
         ("hold KEY / release KEY", "hold or let go of a key"), ("gui", "print what OnGUI draws"), ("click TEXT", "click a drawn button or toggle"),
         ("type TEXT", "type into the focused text field"), ("stats P", "print player P's stats"),
-        ("set SECTION KEY VALUE", "change a config entry"), ("help", "this list"), ("quit", "leave"),
+        ("set SECTION KEY VALUE", "change a config entry"), ("menu", "open the mod options menu and print it"),
+        ("option NAME VALUE", "set a menu toggle by its label or a field by its Section:Key"), ("button TEXT", "press a menu button"), ("help", "this list"), ("quit", "leave"),
     };
 
     /// <summary>Builds the scene and loads the plug-in as BepInEx does.</summary>
@@ -45,6 +46,23 @@ public static class HostGame
         EngineLoop.Frame();
         return Plugin;
     }
+
+    static GameObject menu;
+    static string Label(GameObject g) => g.GetComponentInChildren<TMPro.TextMeshProUGUI>(true)?.text;
+    static void PrintMenu(Transform node, string indent)
+    {
+        foreach (Transform child in node)
+        {
+            var g = child.gameObject;
+            if (g.GetComponent<UnityEngine.UI.Toggle>() is { } toggle) Print($"{indent}[toggle] {(toggle.isOn ? "[x]" : "[ ]")} {Label(g)}");
+            else if (g.GetComponent<TMPro.TMP_InputField>() is { } field) Print($"{indent}[field] {g.name} = {field.text}");
+            else if (g.GetComponent<UnityEngine.UI.Button>()) Print($"{indent}[button] {Label(g)}");
+            else if (g.GetComponent<TMPro.TextMeshProUGUI>() is { } text) Print($"{indent}[text] {text.text}");
+            else { Print($"{indent}{g.name}:"); PrintMenu(child, indent + "  "); }
+        }
+    }
+    static GameObject MenuItem<T>(Func<GameObject, bool> match) where T : Component
+        => menu ? menu.GetComponentsInChildren<T>(true).Select(c => c.gameObject).FirstOrDefault(match) : null;
 
     static Player Get(string id) => PlayerManager.instance.players.FirstOrDefault(p => p.playerID.ToString() == id);
     static void Hooks(params string[] keys) { foreach (var key in keys) { EngineLoop.RunToEnd(GameModeManager.TriggerHook(key)); Print("hook " + key); } }
@@ -110,6 +128,17 @@ public static class HostGame
                 var entry = Plugin.Config.Keys.FirstOrDefault(k => k.Section == words[1] && k.Key == words[2]);
                 if (entry == null) { Print($"No setting {words[1]}/{words[2]}"); break; }
                 Plugin.Config[entry].SetSerializedValue(rest(3)); Print($"{words[1]}/{words[2]} = {Plugin.Config[entry].BoxedValue}");
+                break;
+            case "menu": if (menu) UnityEngine.Object.Destroy(menu); menu = UnboundLib.Unbound.OpenMenu("CyroTix").transform.parent.gameObject; PrintMenu(menu.transform, ""); break;
+            case "option":
+                var value = words.Last(); var name = string.Join(" ", words.Skip(1).Take(words.Length - 2));
+                if (MenuItem<TMPro.TMP_InputField>(g => g.name == name) is { } box) { var input = box.GetComponent<TMPro.TMP_InputField>(); input.text = value; input.onEndEdit.Invoke(value); Print($"{name} = {input.text}"); }
+                else if (MenuItem<UnityEngine.UI.Toggle>(g => Label(g) == name) is { } item) { item.GetComponent<UnityEngine.UI.Toggle>().isOn = bool.Parse(value); Print($"{name} = {value}"); }
+                else Print("No option " + name);
+                break;
+            case "button":
+                if (MenuItem<UnityEngine.UI.Button>(g => Label(g) == rest(1)) is { } pressed) { pressed.GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); Print("pressed " + rest(1)); }
+                else Print("No button " + rest(1));
                 break;
             default: Print("Unknown command " + words[0] + "; try help"); break;
         }

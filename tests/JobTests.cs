@@ -81,6 +81,18 @@ public class JobTests
     }
 
     [Fact]
+    public void ModOptions_MenuEditsItsConfigEntries_AndAPercentSwitchesThePresetToCustom()
+    {
+        Assert.Contains("  [field] Draft:CommonPercent = 35", Game.Run("menu"));
+        Game.Run("option Draft:CommonPercent 40");
+        var config = HostGame.Plugin.Config;
+        Assert.Equal(40f, (float)config["Draft", "CommonPercent"].BoxedValue);
+        Assert.Equal((int)DrawDistribution.Custom, (int)config["Draft", "Preset"].BoxedValue);
+        Assert.Contains("Divine:MaxPerPlayer = 1", Game.Run("option Divine:MaxPerPlayer lots"));
+        Game.Run("option Draft:CommonPercent 35", "set Draft Preset 0");
+    }
+
+    [Fact]
     public void DraftSettings_ChangeWhichCardsAreOffered()
     {
         var players = Game.Fresh();
