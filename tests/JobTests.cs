@@ -107,19 +107,21 @@ public class JobTests
     }
 
     [Fact]
-    public void PowerProfile_SetByTheHost_ReachesTheOtherClients()
+    public void PowerProfileAndCrusadeSettings_SetByTheHost_ReachTheOtherClients()
     {
         PhotonNetwork.OfflineMode = false;
         try
         {
-            Game.Run("set Power Preset 1", "frames 70");
+            Game.Run("set Power Preset 1", "set GreatCrusade Systems 2", "frames 70");
             Assert.Equal(7.3f, PowerProfiles.Cooldown(10f), 3);
+            Assert.True(CrusadeSettings.Has(CrusadeFeature.Bonds));
             var room = PhotonNetwork.CurrentRoom;
             room.MasterClientId = 2;
-            Game.Run("set Power Preset 0", "frames 70");
+            Game.Run("set Power Preset 0", "set GreatCrusade Systems 0", "frames 70");
             Assert.Equal(7.3f, PowerProfiles.Cooldown(10f), 3);
+            Assert.True(CrusadeSettings.Has(CrusadeFeature.Bonds));
             room.MasterClientId = 1;
         }
-        finally { PhotonNetwork.OfflineMode = true; Game.Run("set Power Preset 0", "frames 70"); }
+        finally { PhotonNetwork.OfflineMode = true; Game.Run("set Power Preset 0", "set GreatCrusade Systems 0", "frames 70"); }
     }
 }
