@@ -71,13 +71,16 @@ public class JobTests
     }
 
     [Fact]
-    public void Screens_CodexOpensOnItsKey_AndRivalryIsAnnouncedAtBattleStart()
+    public void Screens_CodexOpensOnItsKey_RivalryIsAnnouncedAtBattleStart_AndTheHudFollowsItsSetting()
     {
         Game.Fresh();
         Assert.Contains("[button] Codex Imperialis · F10", Game.Run("gui"));
         Assert.True(Game.Run("press F10", "gui").Count > 3);
         Game.Run("press Escape", "pick 0 Yarrick", "pick 1 Ghazghkull", "start");
         Assert.Contains(Game.Run("gui"), line => line.Contains("Голгофа помнит"));
+        Assert.Contains("[label] Защитники Империума", Game.Run("frames 5", "gui"));
+        Assert.DoesNotContain("[label] Защитники Империума", Game.Run("set Visuals CharacterHUD false", "gui"));
+        Game.Run("set Visuals CharacterHUD true", "end");
     }
 
     [Fact]
