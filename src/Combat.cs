@@ -283,13 +283,13 @@ namespace CyroTix
         /// </summary>
         internal void CatchScrap()
         {
-            if (!Has(Ability.Scrap) || Time.time < scrapCatchReady) return;
-            scrapCatchReady = Time.time + 2f; scrapHeldUntil = Time.time + 5f;
+            if (!Has(Ability.Scrap) || Now < scrapCatchReady) return;
+            scrapCatchReady = Now + 2f; scrapHeldUntil = Now + 5f;
         }
         /// <summary>The next enemy hit while scrap is held fires it back for 12 bonus damage.</summary>
         internal void ReleaseScrap(Player target)
         {
-            if (Time.time >= scrapHeldUntil || !Combat.Enemy(Player, target)) return;
+            if (Now >= scrapHeldUntil || !Combat.Enemy(Player, target)) return;
             scrapHeldUntil = 0f; Combat.Bonus(Player, target, 12f, Ability.Scrap);
         }
 

@@ -89,8 +89,8 @@ namespace UnityEngine
         public GameObject(string name, params Type[] types)
         {
             this.name = name; live.Add(this);
-            AddComponentInternal(types.FirstOrDefault(t => typeof(Transform).IsAssignableFrom(t)) ?? typeof(Transform), false);
-            foreach (var t in types) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
+            AddComponentInternal(typeof(Transform), false);
+            foreach (var t in types) AddComponent(t);
         }
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
@@ -116,10 +116,11 @@ namespace UnityEngine
                 var replacement = (Transform)Activator.CreateInstance(type, true); replacement.gameObject_ = this; replacement.name = name;
                 replacement.TakeOver(old); components[0] = replacement; return replacement;
             }
+            foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(required.m_Type0) == null) AddComponentInternal(required.m_Type0, awake);
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject_ = this; c.name = name; components.Add(c);
             if (awake) EngineLoop.Added(c);
-            if (c is ParticleSystem && GetComponent(typeof(ParticleSystemRenderer)) == null) AddComponentInternal(typeof(ParticleSystemRenderer), awake);
             return c;
         }
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
@@ -180,7 +181,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool inactive) => GetComponentsInChildren<T>(inactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool inactive) => gameObject.GetComponentsInChildren<Component>(inactive).FirstOrDefault(c => type.IsInstanceOfType(c));
+        public Component GetComponentInChildren(Type type, bool inactive) => GetComponentsInChildren<Component>(inactive).FirstOrDefault(c => type.IsInstanceOfType(c));
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool inactive) => transform.Descendants(inactive).SelectMany(t => t.gameObject.components).Where(c => c).OfType<T>().ToArray();
         public T GetComponentInParent<T>() { for (Transform t = transform; t != null; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c != null && !(c is Object o && !o)) return c; } return default; }
@@ -465,7 +466,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order; public DefaultExecutionOrder(int order) { this.order = order; } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public readonly Type m_Type0; public RequireComponent(Type t) { m_Type0 = t; } }
 }
 
 namespace UnityEngine.SceneManagement

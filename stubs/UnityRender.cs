@@ -270,6 +270,7 @@ namespace UnityEngine
     public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box, Circle = 10, Edge = 12 }
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }

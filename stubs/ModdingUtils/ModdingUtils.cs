@@ -89,6 +89,7 @@ namespace ModdingUtils.AIMinion
         /// <summary>Sits under a minion's body and takes it out of play after a frame.</summary>
         public class EnableDisablePlayer : MonoBehaviour
         {
+            // DisablePlayer must stay the fourth member, so its callback is named <DisablePlayer>b__3_0.
             bool disabled;
             public void EnablePlayer() { disabled = false; Owner().data.isPlaying = true; }
             Player Owner() => transform.parent.GetComponent<Player>();
@@ -133,7 +134,7 @@ namespace ModdingUtils.Patches
             foreach (var c in live) { roll -= Weight(c); if (roll <= 0) return c.gameObject; }
             return live[live.Length - 1].gameObject;
         }
-        [ModuleInitializer] internal static void Install() => CardChoice.Draw = pool => OrignialGetRanomCard(pool);
+        [ModuleInitializer] internal static void Install() => CardChoice.Draw = OrignialGetRanomCard;
         static float Weight(CardInfo c) => (RarityLib.Utils.RarityUtils.GetRarityData(c.rarity)?.relativeRarity ?? 1f) * RarityLib.Utils.RarityUtils.GetCardRarityModifier(c);
         public static Player PickingPlayer(CardChoice choice) => choice ? choice.PickingPlayer : null;
     }
