@@ -81,7 +81,7 @@ namespace UnboundLib.Cards
         public static void BuildCard<T>(Action<CardInfo> callback = null) where T : CustomCard
         {
             var go = new GameObject("__" + typeof(T).Name + "__"); go.SetActive(false);
-            var info = go.AddComponent<CardInfo>(); var gun = go.AddComponent<Gun>(); var apply = go.AddComponent<ApplyCardStats>();
+            var info = go.AddComponent<CardInfo>(); var gun = go.AddComponent<Gun>(); gun.attackSpeed = 1f; var apply = go.AddComponent<ApplyCardStats>();
             var stats = go.AddComponent<CharacterStatModifiers>(); var block = go.AddComponent<Block>(); var card = go.AddComponent<T>();
             card.cardInfo = info; card.gun = gun; card.cardStats = apply; card.statModifiers = stats; card.block = block;
             info.cardName = card.GetTitle(); info.cardDestription = card.GetDescription(); info.cardStats = card.GetStats() ?? new CardInfoStat[0];

@@ -26,6 +26,7 @@ public class JobTests
         var data = players[0].data;
         Assert.Equal(110f, data.maxHealth, 3);
         Assert.Equal(1.08f * 1.12f, data.weaponHandler.gun.damage, 3);
+        Assert.Equal(0.3f / 0.96f, data.weaponHandler.gun.attackSpeed, 3);
         Assert.NotNull(players[0].GetComponent<CombatState>());
         Assert.Contains("No card named Nobody", Game.Run("pick 0 Nobody"));
     }
