@@ -87,7 +87,7 @@ public static class HostGame
             case "start": Hooks(GameModeHooks.HookGameStart, GameModeHooks.HookPointStart, GameModeHooks.HookBattleStart); break;
             case "point":
                 Hooks(GameModeHooks.HookPointEnd);
-                foreach (var p in PlayerManager.instance.players.Where(p => p && p.data.dead)) p.data.healthHandler.Revive();
+                foreach (var p in PlayerManager.instance.players.Where(p => p)) p.data.healthHandler.Revive();
                 Hooks(GameModeHooks.HookPointStart, GameModeHooks.HookBattleStart);
                 break;
             case "end": Hooks(GameModeHooks.HookPointEnd, GameModeHooks.HookGameEnd); break;
