@@ -524,6 +524,8 @@ public class TimeHandler : MonoBehaviour
     public float baseTimeScale = 1f;
     void Awake() { instance = this; }
     public void DoSlowDown() { Time.timeScale = baseTimeScale * .5f; }
+    // The slow motion fades back to the base scale over half a second of real time.
+    void Update() { Time.timeScale = Mathf.Min(baseTimeScale, Time.timeScale + Time.unscaledDeltaTime); }
 }
 public class MainCam : MonoBehaviour { public static MainCam instance; public Camera cam; void Awake() { instance = this; cam = GetComponent<Camera>(); } }
 public static class Optionshandler { public static bool lockMouse; }
