@@ -244,8 +244,8 @@ namespace CyroTix
             // Receive checks exactly these seven slots and types.
             var data = new object[] { Plugin.Point, target.data.view.ViewID, (int)action, id, amount, old, build ?? Array.Empty<string>() };
             if (!Plugin.Online) return Execute(target, action, id, amount, old, (string[])data[6]);
-            // The reliable event goes to the master client receiver group.
-            return PhotonNetwork.RaiseEvent(ActionEvent, data, new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient }, SendOptions.SendReliable);
+            // The reliable event goes to every client in the room, the master included.
+            return PhotonNetwork.RaiseEvent(ActionEvent, data, new RaiseEventOptions { Receivers = ReceiverGroup.All }, SendOptions.SendReliable);
         }
 
 
