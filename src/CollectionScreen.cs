@@ -994,7 +994,7 @@ namespace CyroTix
             GUILayout.Label("Здоровье " + BattleAlly.MaxHealth((AllyKind)allyIndex) + " ОЗ", body);
             LinkCard(ally.Hero);
             GUILayout.Label(ally.Description, body);
-            if (allyIndex != 10)
+            if (allyIndex != allies.Length - 1)
                 GUILayout.Label($"До гибели или конца боя · пополнение через "
                     + $"{CombatState.AllyCooldown(ally.Hero):0} с · "
                     + $"до {CombatState.AllyCapacity(ally.Hero)} в отряде и 4 на владельца", body);
@@ -1798,6 +1798,9 @@ namespace CyroTix
                 "Агрессивный ИИ. Силовая клешня наносит 16 урона и отбрасывает цель. Откат 2,2 с."),
             ("Боевой дрон Тау", Ability.Shadowsun,
                 "Лётные импульсы через штатную физику. Стреляет очередями импульсных снарядов."),
+            ("Щитовой дрон Тау", Ability.Shadowsun,
+                "Лётные импульсы через штатную физику. "
+                + "Поле перехватывает до трёх снарядов и восстанавливается через 4,5 с после попадания."),
             ("Кастелан", Ability.Cawl,
                 "Устойчивость к отбрасыванию. Дальний протокол использует тяжёлые выстрелы. "
                 + "В радиусе 2,5 переключается на удары на 19 урона, откат 3,6 с."),
