@@ -190,7 +190,7 @@ namespace CyroTix
             // The `&& !direct` applies to the whole `is` pattern, so these single-target impacts
             // do nothing without a direct target, and they return before the throttle below is
             // used.
-            if (profile.Impact is SignatureImpact.StatusAoE or SignatureImpact.Bleed or SignatureImpact.Burn
+            if (profile.Impact is SignatureImpact.StatusAoE or SignatureImpact.Pin or SignatureImpact.Bleed or SignatureImpact.Burn
                 or SignatureImpact.Pierce or SignatureImpact.Shock or SignatureImpact.Decay && !direct)
                 return;
             signatureRoundReady[(int)id] = Now + 0.3f;
