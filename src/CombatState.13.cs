@@ -623,7 +623,11 @@ namespace CyroTix
             if (!Acting) return;
             if (point != Plugin.Point) ResetState();
             slowed = Mathf.Max(slowed, Now + slowSeconds);
-            if (freezeSeconds > 0) { frozen = Mathf.Max(frozen, Now + freezeSeconds); frozenAt = transform.position; }
+            if (freezeSeconds > 0)
+            {
+                freezeStart = Frozen ? freezeStart : Now + delay;
+                frozen = Mathf.Max(frozen, Now + delay + freezeSeconds); frozenAt = transform.position; locked = false;
+            }
         }
 
         internal void Drive(ref Vector2 velocity)
@@ -1026,7 +1030,7 @@ namespace CyroTix
                 case Power.Fan:
                     for (int i = -1; i <= 1; i++) HeroMissile.Launch(Player, id, rule, here, Quaternion.Euler(0, 0, i * 13) * aim);
                     break;
-                case Power.Return: Mode(id, rule); Beam(id, here, aim, 6.3f, .96f, rule.Damage, 7); break;
+                case Power.Return: Mode(id, rule, 0, 1); Beam(id, here, aim, 6.3f, .96f, rule.Damage, 7); break;
                 case Power.Grace: Mode(id, rule, 0, 1); break;
                 case Power.Combo: Mode(id, rule, 0, 4); break;
                 case Power.Vortex: Zone(id, rule, ahead, aim, .9f, 4); break;
