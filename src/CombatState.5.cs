@@ -362,7 +362,7 @@ namespace CyroTix
             // Max keeps the longer effect, so a shorter slow or freeze never cuts an existing one
             // short.
             slowed = Mathf.Max(slowed, Now + slowSeconds);
-            if (freezeSeconds > 0f) { frozen = Mathf.Max(frozen, Now + freezeSeconds); frozenAt = transform.position; }
+            if (freezeSeconds > 0f) { if (!Frozen) { freezeStart = Now + delay; locked = false; } frozen = Mathf.Max(frozen, Now + delay + freezeSeconds); frozenAt = transform.position; }
         }
         void UpdateExpansion()
         {

@@ -101,4 +101,18 @@ public class RuleTests
         Assert.False(players[1].data.stunHandler.IsStunned());
         Assert.False(players[0].data.stunHandler.IsStunned());
     }
+
+    [Fact]
+    public void TrazynsStasis_FreezesOnlyAfterItsDelay()
+    {
+        var players = Game.Fresh();
+        Game.Run("start", "frames 30");
+        Combat.ApplyStasis(players[0], players[1], Ability.Trazyn, 1f, 0.5f);
+        var state = players[1].GetComponent<CombatState>();
+        Assert.False(state.Frozen);
+        Game.Run("frames 20");
+        Assert.True(state.Frozen);
+        Game.Run("frames 30");
+        Assert.False(state.Frozen);
+    }
 }
