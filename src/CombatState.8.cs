@@ -89,9 +89,11 @@ namespace CyroTix
                 AddTechnologyNode(ForwardPoint(here, Quaternion.Euler(0f, 0f, -22f) * direction, 10f));
                 AddTechnologyNode(ForwardPoint(here, Quaternion.Euler(0f, 0f, 22f) * direction, 10f));
                 if (TechnologyForm == 3)
+                {
                     foreach (TechRound round in trackedTechnologyRounds)
                         if (round) round.Recall();
-                        else
+                }
+                else
                             foreach (Player player in Combat.Nearby(Player, strike, 7.5f).Take(6))
                             {
                                 Combat.Pull(Player, player, strike, 11f);
@@ -570,7 +572,7 @@ namespace CyroTix
                 // stage; only the last stage hits for 48, and it adds a beam pointing away from
                 // the caster.
                 Burst(Ability.DarkKing, anchor, 9.5f + stage, stage == total ? 48f : 34f, stage == total ? 13 : 1, false);
-                if (stage == total) Beam(Ability.DarkKing, anchor, -(anchor - here).normalized, 17f, 3.8f, 48f, 12f);
+                if (stage == total) Beam(Ability.DarkKing, anchor, (anchor - here).normalized, 17f, 3.8f, 48f, 12f);
                 HeroVisuals.Emit(Ability.DarkKing, anchor, anchor + Vector2.up * 2.5f, 22, 0.58f);
             }
             else
