@@ -283,7 +283,7 @@ namespace CyroTix
                     GUI.DrawTexture(new Rect(24f, top + 43f, 319f * Mathf.Clamp01(1f - ready / rule.Cooldown), 3f), Texture2D.whiteTexture);
                     GUI.color = Color.white;
                     Visuals.DrawCollectionArt(new Rect(25f, top + 4f, 44f, 39f), owned.Selected);
-                    string state = owned.Remaining > 0f ? Localization.Text("Активно ", "Active ") + owned.Remaining.ToString("0.0") + " с" : ready > 0 ? Localization.Text("Откат ", "Cooldown ") + ready.ToString("0.0") + " с" : Localization.Text("Готово", "Ready");
+                    string state = owned.Remaining > 0f ? Localization.Text("Активно ", "Active ") + owned.Remaining.ToString("0.0") + Localization.Text(" с", " s") : ready > 0 ? Localization.Text("Откат ", "Cooldown ") + ready.ToString("0.0") + Localization.Text(" с", " s") : Localization.Text("Готово", "Ready");
                     GUI.Label(new Rect(74f, top + 2f, 320f, 23f), rule.Label + (owned.Evolved(owned.Selected) ? " II" : "") + "   " + state, title);
                     GUI.Label(new Rect(74f, top + 23f, 325f, 20f), Localization.Text("Блок — активировать · Вниз + блок — смена", "Block — activate · Down + block — cycle"), title);
                     GUI.color = old;
@@ -299,7 +299,7 @@ namespace CyroTix
                     if (CombatState.CanSummon(owned.Selected) || BattleAlly.Count(player) > 0)
                     {
                         float remaining = owned.AllyRemaining(owned.Selected);
-                        GUI.Label(new Rect(28f, top + 93f, 370f, 22f), owned.AllyOrderLabel + " · " + BattleAlly.Count(player) + "/4" + (CombatState.CanSummon(owned.Selected) ? remaining > 0f ? "  |  " + remaining.ToString("0.0") + " с" : "  |  " + Localization.Text("Прыжок + блок", "Jump + block") : ""), title);
+                        GUI.Label(new Rect(28f, top + 93f, 370f, 22f), owned.AllyOrderLabel + " · " + BattleAlly.Count(player) + "/4" + (CombatState.CanSummon(owned.Selected) ? remaining > 0f ? "  |  " + remaining.ToString("0.0") + Localization.Text(" с", " s") : "  |  " + Localization.Text("Прыжок + блок", "Jump + block") : ""), title);
                     }
                     DrawStatuses(owned.StatusIds().ToArray(), top + 116f);
                     // Skips the plain status row so statuses are not drawn twice.
