@@ -393,7 +393,7 @@ namespace CyroTix
         }
         /// <summary>
         /// Covers destruction that does not go through Release, such as the parent being destroyed,
-        /// by restoring hidden sprites and unregistering.
+        /// by restoring hidden sprites and faded colours and unregistering.
         /// </summary>
         void OnDestroy()
         {
@@ -401,6 +401,8 @@ namespace CyroTix
             {
                 foreach (Renderer renderer in hidden)
                     if (renderer) renderer.enabled = true;
+                foreach (KeyValuePair<SpriteRenderer, Color> original in translucent)
+                    if (original.Key) original.Key.color = original.Value;
                 HeroVisuals.Forget(player, style, this);
             }
         }
