@@ -34,8 +34,8 @@ namespace CyroTix
             {
                 foreach (var sprite in projectile.GetComponentsInChildren<SpriteRenderer>())
                     sprite.enabled = false;
-                foreach (var trail in projectile.GetComponentsInChildren<TrailRenderer>())
-                    trail.enabled = false;
+                foreach (var oldTrail in projectile.GetComponentsInChildren<TrailRenderer>())
+                    oldTrail.enabled = false;
             }
 
             var root = new GameObject("Grimdark ammo silhouette");
