@@ -169,9 +169,8 @@ namespace CyroTix
                 s = ReadArt(id);
                 // Without artwork the generated insignia from CardArt is used; if even that is
                 // absent nothing is drawn.
-                if (!s) { s = EchoSprite(id); if (!s) return; }
-                else if (id != Ability.Horus && !DivineDraft.IsAbsolute(id)) resources.Add(s);
-                gallery[id] = s;
+                if (!s) { gallery[id] = null; s = EchoSprite(id); if (!s) return; }
+                else { if (id != Ability.Horus && !DivineDraft.IsAbsolute(id)) resources.Add(s); gallery[id] = s; }
             }
             Texture2D t = s.texture;
             Rect uv = ArtUV(s);
