@@ -291,7 +291,7 @@ namespace CyroTix
                             Quaternion.Euler(0f, 0f, n * 13f) * aim);
                     break;
                 case Power.Return:
-                    Mode(id, rule, 0f, 0, 1f, 1f);
+                    Mode(id, rule, 0f, 1, 1f, 1f);
                     Beam(id, start, aim, 6.3f, 0.96f, rule.Damage, 7f);
                     break;
                 case Power.Grace:
