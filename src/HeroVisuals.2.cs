@@ -346,9 +346,10 @@ public sealed class HeroEffect : MonoBehaviour
     private void OnDestroy()
     {
         // Covers destruction without Release, for example along with the holder. It re-enables
-        // hidden sprites and unregisters the effect.
+        // hidden sprites, restores faded colours and unregisters the effect.
         if (released) return;
         foreach (Renderer renderer in hidden) if (renderer) renderer.enabled = true;
+        foreach (var original in translucent) if (original.Key) original.Key.color = original.Value;
         HeroVisuals.Forget(player, style, this);
     }
 }
