@@ -1,2 +1,2 @@
-// Namespace that CombatState.11.cs imports; the types it reaches stand in CyroTix.
+// Namespace that CombatState.CastAndFields.cs imports; the types it reaches stand in CyroTix.
 namespace CyroTix.Data { }
