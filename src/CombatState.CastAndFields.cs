@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
-using CyroTix.Data;
 using InControl;
 using UnboundLib;
 using UnityEngine;
