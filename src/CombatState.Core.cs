@@ -123,7 +123,7 @@ namespace CyroTix
         {
             if (active == ability) EndMode(false);
             fields.RemoveAll(field => field.Ability == ability);
-            sequences.RemoveAll(sequence => sequence.Where == ability);
+            sequences.RemoveAll(sequence => sequence.Ability == ability);
             if (fieldId == ability) { fieldUntil = 0f; fieldId = Ability.Count; arcFields.Remove(this); }
             Choices();
         }

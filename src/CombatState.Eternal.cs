@@ -250,7 +250,7 @@ namespace CyroTix {
             // Walks backward so RemoveAt does not skip entries. A due strike is discarded if the
             // hero no longer has its ability. Nightbringer beams heal 4.4% of max when they hit
             // someone.
-            for (int i = sequences.Count - 1; i >= 0; i--) { var item = sequences[i]; if (item.At > Now) continue; sequences.RemoveAt(i); if (!Has(item.Where)) continue; if (item.Beam) { int struck = Beam(item.Where, item.Origin, item.Aim, item.Radius, 1.35f, item.Amount, 13); if (item.Where == Ability.Nightbringer && struck > 0) Heal(Max * 0.044f); } else Burst(item.Where, item.Origin, item.Radius, item.Amount, 7); }
+            for (int i = sequences.Count - 1; i >= 0; i--) { var item = sequences[i]; if (item.At > Now) continue; sequences.RemoveAt(i); if (!Has(item.Ability)) continue; if (item.Beam) { int struck = Beam(item.Ability, item.Origin, item.Aim, item.Radius, 1.35f, item.Amount, 13); if (item.Ability == Ability.Nightbringer && struck > 0) Heal(Max * 0.044f); } else Burst(item.Ability, item.Origin, item.Radius, item.Amount, 7); }
         }
         /// <summary>
         /// Returns true whenever the power is Dance, Mirage or Portal, even if nothing happened,

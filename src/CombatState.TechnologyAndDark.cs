@@ -294,7 +294,7 @@ namespace CyroTix
         {
             ResetDarkPoint();
             fields.RemoveAll(field => field.Ability == Ability.DarkKing);
-            sequences.RemoveAll(sequence => sequence.Where == Ability.DarkKing);
+            sequences.RemoveAll(sequence => sequence.Ability == Ability.DarkKing);
             if (fieldId == Ability.DarkKing)
             {
                 arcFields.Remove(this);

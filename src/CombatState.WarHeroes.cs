@@ -356,7 +356,7 @@ public sealed partial class CombatState : MonoBehaviour
     private readonly float[] divinePassiveReady = new float[207];
     private readonly Dictionary<Player, (int, float, float)> resonance = new Dictionary<Player, (int, float, float)>();
     private readonly List<EternalActor> summons = new List<EternalActor>();
-    private readonly List<(float At, Ability Where, Vector2 Origin, Vector2 Aim, float Radius, float Amount, bool Beam)> sequences = new List<(float, Ability, Vector2, Vector2, float, float, bool)>();
+    private readonly List<(float At, Ability Ability, Vector2 Origin, Vector2 Aim, float Radius, float Amount, bool Beam)> sequences = new List<(float, Ability, Vector2, Vector2, float, float, bool)>();
     private readonly float[] specialReady = new float[207];
     private readonly List<(Vector2, float)> stormNodes = new List<(Vector2, float)>();
     private int guillimanRallyPoint = -1;
