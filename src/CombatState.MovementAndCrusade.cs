@@ -8,9 +8,9 @@
  * reads.
  */
 using System;
-using ExitGames.Client.Photon;
 using System.Collections.Generic;
 using System.Linq;
+using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;

@@ -94,17 +94,17 @@ namespace CyroTix
                         if (round) round.Recall();
                 }
                 else
-                            foreach (Player player in Combat.Nearby(Player, strike, 7.5f).Take(6))
-                            {
-                                Combat.Pull(Player, player, strike, 11f);
-                                CombatState state = player.GetComponent<CombatState>();
-                                if (state != null && state.Afflicted(Affliction.GravityInstability))
-                                {
-                                    Combat.Bonus(Player, player, 38f, Ability.DarkAgeHumanity);
-                                    BattleSystems.Inflict(Player, player, Ability.DarkAgeHumanity, Affliction.StructuralBreach, 1.4f);
-                                    HeroVisuals.Emit(Ability.DarkAgeHumanity, player.transform.position, strike, 39, 0.45f);
-                                }
-                            }
+                    foreach (Player player in Combat.Nearby(Player, strike, 7.5f).Take(6))
+                    {
+                        Combat.Pull(Player, player, strike, 11f);
+                        CombatState state = player.GetComponent<CombatState>();
+                        if (state != null && state.Afflicted(Affliction.GravityInstability))
+                        {
+                            Combat.Bonus(Player, player, 38f, Ability.DarkAgeHumanity);
+                            BattleSystems.Inflict(Player, player, Ability.DarkAgeHumanity, Affliction.StructuralBreach, 1.4f);
+                            HeroVisuals.Emit(Ability.DarkAgeHumanity, player.transform.position, strike, 39, 0.45f);
+                        }
+                    }
             }
             // Only form 3 reaches phase 5, where every stored node fires three shots at the
             // nearest target within 25 units, or along the aim if none is found.
