@@ -64,7 +64,7 @@ namespace CyroTix
         /// Registered cards indexed by the integer value of their Ability. Empty slots stay null
         /// and are skipped by every lookup through Catalog.
         /// </summary>
-        private static readonly CardInfo[] catalog = new CardInfo[207];
+        private static readonly CardInfo[] catalog = new CardInfo[(int)Ability.Count];
         private static AdminTerminal instance;
         /// <summary>
         /// Indexed by the AdminAction integer value, so its 19 entries match the 0–18 range that
@@ -79,7 +79,7 @@ namespace CyroTix
         /// the sanitized key "__" + ModName + "__" + Title, and IsArchivedCardName tests saved
         /// names against this set with ordinal comparison.
         /// </summary>
-        private static readonly Lazy<HashSet<string>> archivedCardNames = new Lazy<HashSet<string>>(() => new HashSet<string>(Enumerable.Range(0, 207).Where(i => !ActiveDeck.Includes((Ability)i)).Select(i => { var spec = Cards.Specs[i]; return ("__" + GrimdarkCard.ModName(spec) + "__" + spec.Title).Sanitize(); }), StringComparer.Ordinal));
+        private static readonly Lazy<HashSet<string>> archivedCardNames = new Lazy<HashSet<string>>(() => new HashSet<string>(Enumerable.Range(0, (int)Ability.Count).Where(i => !ActiveDeck.Includes((Ability)i)).Select(i => { var spec = Cards.Specs[i]; return ("__" + GrimdarkCard.ModName(spec) + "__" + spec.Title).Sanitize(); }), StringComparer.Ordinal));
 
         /// <summary>
         /// Must run before Update or Authorized reads these entries. Until then developer is null,

@@ -36,7 +36,7 @@ namespace CyroTix
             if (rosterCount != AdminTerminal.RegisteredCount)
             {
                 rosterCount = AdminTerminal.RegisteredCount;
-                registered = Enumerable.Range(0, 207).Select(i => (Ability)i).Where(id => AdminTerminal.Registered(id)).ToArray();
+                registered = Enumerable.Range(0, (int)Ability.Count).Select(i => (Ability)i).Where(id => AdminTerminal.Registered(id)).ToArray();
                 // Resetting discovery forces the visible list to be refiltered from the new
                 // registered list below, even if the reveal mask is unchanged.
                 discovery = -1;
@@ -61,7 +61,7 @@ namespace CyroTix
         /// Classifies all 207 ids on the first Type call, so the result reflects DivineDraft and
         /// HeroRules state at that moment.
         /// </summary>
-        private static readonly System.Lazy<string[]> types = new System.Lazy<string[]>(() => Enumerable.Range(0, 207).Select(i => Classify((Ability)i)).ToArray());
+        private static readonly System.Lazy<string[]> types = new System.Lazy<string[]>(() => Enumerable.Range(0, (int)Ability.Count).Select(i => Classify((Ability)i)).ToArray());
         internal static string Type(Ability id) => types.Value[(int)id];
         /// <summary>
         /// Any ability not listed returns an empty string.
@@ -179,7 +179,7 @@ namespace CyroTix
             yield return Relic(Ability.Trazyn, Ability.ScarabRelic, "Экспонаты Тразина", "Перезарядка стазисной ловушки ×0,83. Куб времени даёт тот же эффект.");
             yield return Relic(Ability.Trazyn, Ability.ChronometricCube, "Экспонаты Тразина", "Перезарядка стазисной ловушки ×0,83. Скарабей даёт тот же эффект.");
             // Adds one holofield relic for each hero ability whose faction index is 10.
-            foreach (Ability id in Enumerable.Range(0, 207).Select(i => (Ability)i).Where(id => Progression.Faction(id) == 10 && HeroRules.TryGet(id, out _)))
+            foreach (Ability id in Enumerable.Range(0, (int)Ability.Count).Select(i => (Ability)i).Where(id => Progression.Faction(id) == 10 && HeroRules.TryGet(id, out _)))
                 yield return Relic(id, Ability.Holofield, "Голографический танец", "+8 п. п. к движению формации. Достаточно одного именного Арлекина.");
             yield return Hybrid(Ability.Magnus, Ability.Ahriman, "Осколки Варпа", "Добавляет три самонаводящихся осколка при попадании. Урон каждого использует ×0,8 от расчётного дополнительного урона.");
             yield return Hybrid(Ability.Mortarion, Ability.Typhus, "Усиленная чума", "Облако на 2,8 с вместо 2,1 с. Параметр дозы 3,2 вместо 2,6.");

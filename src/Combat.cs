@@ -155,7 +155,7 @@ namespace CyroTix
         {
             // The receiver recomputes the same cap from the ability's factor and drops any damage
             // above 48 times that factor, along with out-of-range ids and push values.
-            if (!Active || point != Plugin.Point || ability < 0 || ability >= 207 || !(damage > 0f) || !(damage <= 48f * DivineDamageFactor((Ability)ability, periodic))
+            if (!Active || point != Plugin.Point || ability < 0 || ability >= (int)Ability.Count || !(damage > 0f) || !(damage <= 48f * DivineDamageFactor((Ability)ability, periodic))
                 || !(push >= 0f) || !(push <= 14f)) return;
             var source = Find(sourceId); var target = Find(targetId);
             if (Owns(target) && Alive(target) && Enemy(source, target)) ApplyBonus(source, target, damage, (Ability)ability, push, periodic);

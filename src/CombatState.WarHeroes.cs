@@ -302,14 +302,14 @@ public sealed partial class CombatState : MonoBehaviour
         return false;
     }
 
-    private readonly float[] secondaryReady = new float[207];
+    private readonly float[] secondaryReady = new float[(int)Ability.Count];
     private Ability followHero = Ability.Count;
-    private readonly float[] godCharge = new float[207];
-    private readonly float[] godRechargeAt = new float[207];
-    private readonly bool[] godOpened = new bool[207];
-    private readonly bool[] spentGod = new bool[207];
+    private readonly float[] godCharge = new float[(int)Ability.Count];
+    private readonly float[] godRechargeAt = new float[(int)Ability.Count];
+    private readonly bool[] godOpened = new bool[(int)Ability.Count];
+    private readonly bool[] spentGod = new bool[(int)Ability.Count];
     private Ability fieldId = Ability.Count;
-    private readonly float[] musterReady = new float[207];
+    private readonly float[] musterReady = new float[(int)Ability.Count];
     private Ability sampleHero = Ability.Count;
     private int lastBlessing = -1;
     private int celestineWardPoint = -1;
@@ -321,13 +321,13 @@ public sealed partial class CombatState : MonoBehaviour
     private readonly HashSet<Ability> deck = new HashSet<Ability>();
     private readonly int[] factions = new int[Progression.Factions.Length];
     private readonly int[] factionCopies = new int[Progression.Factions.Length];
-    private readonly bool[] evolved = new bool[207];
-    private readonly bool[] linked = new bool[207];
+    private readonly bool[] evolved = new bool[(int)Ability.Count];
+    private readonly bool[] linked = new bool[(int)Ability.Count];
     private float appliedJump = 1;
     private readonly List<string> activeRelics = new List<string>();
     private float appliedMovement = 1;
-    private readonly bool[] shownEvolution = new bool[207];
-    private readonly float[] ready = new float[207];
+    private readonly bool[] shownEvolution = new bool[(int)Ability.Count];
+    private readonly float[] ready = new float[(int)Ability.Count];
     private readonly List<Ability> choices = new List<Ability>();
     private int point = -1;
     private Ability active = Ability.Count;
@@ -340,8 +340,8 @@ public sealed partial class CombatState : MonoBehaviour
     private readonly float[] crusadeBondReady = new float[CrusadeBonds.Rules.Length];
     private readonly HashSet<Ability> naturalCrusadePicks = new HashSet<Ability>();
     private Ability crusadeWardHero = Ability.Count;
-    private readonly byte[] developmentCasts = new byte[207];
-    private readonly float[] developmentNext = new float[207];
+    private readonly byte[] developmentCasts = new byte[(int)Ability.Count];
+    private readonly float[] developmentNext = new float[(int)Ability.Count];
     private readonly int[] crusadeCounts = new int[15];
     private readonly int[] crusadeLevels = new int[15];
     private readonly float[] technologyReady = new float[6];
@@ -353,15 +353,15 @@ public sealed partial class CombatState : MonoBehaviour
     private readonly float[] darkReady = new float[6];
     internal int DarkPhase { get; private set; } = 1;
     private int remoteDarkPhase = 1;
-    private readonly float[] divinePassiveReady = new float[207];
+    private readonly float[] divinePassiveReady = new float[(int)Ability.Count];
     private readonly Dictionary<Player, (int, float, float)> resonance = new Dictionary<Player, (int, float, float)>();
     private readonly List<EternalActor> summons = new List<EternalActor>();
     private readonly List<(float At, Ability Ability, Vector2 Origin, Vector2 Aim, float Radius, float Amount, bool Beam)> sequences = new List<(float, Ability, Vector2, Vector2, float, float, bool)>();
-    private readonly float[] specialReady = new float[207];
+    private readonly float[] specialReady = new float[(int)Ability.Count];
     private readonly List<(Vector2, float)> stormNodes = new List<(Vector2, float)>();
     private int guillimanRallyPoint = -1;
-    private readonly float[] signatureReady = new float[207];
-    private readonly float[] signatureRoundReady = new float[207];
+    private readonly float[] signatureReady = new float[(int)Ability.Count];
+    private readonly float[] signatureRoundReady = new float[(int)Ability.Count];
     private Ability sharedChoice = Ability.Count;
     private Ability primarchComboHero = Ability.Count;
     /// <summary>

@@ -185,7 +185,7 @@ internal static class CrusadeDevelopment
     {
         // Sized for enum values 0 through 206, the same range CrusadeFormation scans. A listed
         // hero with a value of 207 or more would throw here and break the whole class.
-        var paths = new Path[207];
+        var paths = new Path[(int)Ability.Count];
         foreach (var path in Paths) paths[(int)path.Hero] = path;
         return paths;
     }

@@ -30,7 +30,7 @@ internal static class CrusadeFormation
     private static readonly int[] defaultThresholds = { 2, 3, 5, 7 };
 
     private static readonly int[] roster = Enumerable.Range(0, Groups).Select(faction =>
-        Enumerable.Range(0, 207).Select(i => (Ability)i).Where(id =>
+        Enumerable.Range(0, (int)Ability.Count).Select(i => (Ability)i).Where(id =>
             ActiveDeck.Includes(id) && CrusadeFactions.CountsFor(id, faction)).Count()).ToArray();
 
     /// <summary>

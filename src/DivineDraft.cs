@@ -143,7 +143,7 @@ namespace CyroTix
             HashSet<Ability> pool = CardChoice.instance && CardChoice.instance.cards != null &&
                 CardChoice.instance.cards.Length != 0
                 ? new HashSet<Ability>(CardChoice.instance.cards.Select(Id)) : null;
-            return Enumerable.Range(0, 207).Select(i =>
+            return Enumerable.Range(0, (int)Ability.Count).Select(i =>
             {
                 Ability id = (Ability)i;
                 CardInfo card = AdminTerminal.Registered(id);
@@ -248,7 +248,7 @@ namespace CyroTix
                 // written, so the ranking reads the tiers held before this call.
                 return base_ + tactical + rule.Damage * 0.45f + (int)Cards.Specs[(int)id].Tier * 12f;
             }
-            Ability[] ordinary = Enumerable.Range(0, 207).Select(i => (Ability)i)
+            Ability[] ordinary = Enumerable.Range(0, (int)Ability.Count).Select(i => (Ability)i)
                 .Where(id => !IsGod(id) && ActiveDeck.Includes(id)).ToArray();
             // Three cards are left out of the ranked group, so they keep their current tier unless
             // a later list names them.

@@ -170,7 +170,7 @@ internal static class HeroRules {
 		}
 		// Exactly 207 modifier sets and 94 heroes are required, and any other total aborts
 		// loading.
-		if (buffs.Count != 207 || heroes.Count != 94)
+		if (buffs.Count != (int)Ability.Count || heroes.Count != 94)
 			throw new InvalidDataException("Grimdark: incomplete card stats or hero roster.");
 	}
 

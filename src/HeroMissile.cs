@@ -73,7 +73,7 @@ public sealed class HeroMissile : MonoBehaviour {
 			int ability, Vector2 origin, Vector2 axis, float damage) {
 		// Rejects damage outside the range above 0 up to 20 and any axis that is not near unit
 		// length. The negated comparisons also reject NaN.
-		if (point != Plugin.Point || !Combat.Active || ability < 0 || ability >= 207 ||
+		if (point != Plugin.Point || !Combat.Active || ability < 0 || ability >= (int)Ability.Count ||
 			!(damage > 0f) || !(damage <= 20f) || !(axis.sqrMagnitude > 0.98f) || !(axis.sqrMagnitude < 1.02f)) return;
 		var player = Combat.Find(sourceId);
 		if (Combat.Alive(player) && !Combat.Owns(player))
@@ -97,7 +97,7 @@ public sealed class HeroMissile : MonoBehaviour {
 	private static void Replicate(int point, int sourceId, int targetId, int ability,
 			Vector2 from, Vector2 dir) {
 		// Full missiles need a hero rule, so a non-hero ability is ignored.
-		if (point != Plugin.Point || !Combat.Active || ability < 0 || ability >= 207 ||
+		if (point != Plugin.Point || !Combat.Active || ability < 0 || ability >= (int)Ability.Count ||
 			!(dir.sqrMagnitude > 0.98f) || !(dir.sqrMagnitude < 1.02f) || !HeroRules.TryGet((Ability)ability, out var rule)) return;
 		var player = Combat.Find(sourceId);
 		if (Combat.Alive(player) && !Combat.Owns(player))

@@ -175,7 +175,7 @@ internal static class HeroVisuals {
 	/// the duration is above 0 and at most 10 seconds.
 	/// </summary>
 	private static bool Valid(int point, int id, float seconds) {
-		return Combat.Active && point == Plugin.Point && id >= 0 && id < 207 &&
+		return Combat.Active && point == Plugin.Point && id >= 0 && id < (int)Ability.Count &&
 			seconds > 0f && seconds <= 10f;
 	}
 

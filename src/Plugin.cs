@@ -121,7 +121,7 @@ internal static class BattleSystems {
     /// not exceed the same per-status cap the sender applied.
     /// </summary>
     [UnboundRPC] private static void Receive(int point, int sourceId, int targetId, int ability, int status, float seconds, float damage) {
-        if (!Combat.Active || point != Plugin.Point || ability < 0 || ability >= 207 || status < 0 || status >= Ru.Length ||
+        if (!Combat.Active || point != Plugin.Point || ability < 0 || ability >= (int)Ability.Count || status < 0 || status >= Ru.Length ||
             !(seconds > 0f && seconds <= 4f && damage >= 0f && damage <= StatusDamageLimit((Ability)ability, (Affliction)status))) return;
         // Only abilities with a HeroRules entry may apply an affliction through the network.
         if (!HeroRules.TryGet((Ability)ability, out HeroRule _)) return;

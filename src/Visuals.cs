@@ -395,7 +395,7 @@ namespace CyroTix
         {
             // Also guards RPC input: indices outside 0–206, arcs longer than √160 ≈ 12.6 units, or
             // an exhausted budget are dropped.
-            if (ability<0 || ability>=207 || (end-start).sqrMagnitude>160 || !Budget()) return;
+            if (ability<0 || ability>=(int)Ability.Count || (end-start).sqrMagnitude>160 || !Budget()) return;
             if (!material) { Shader s=Shader.Find("Sprites/Default"); if(s) material=new Material(s); }
             if (!material) return;
             GameObject arc = new GameObject("Grimdark arc");
@@ -681,7 +681,7 @@ namespace CyroTix
         private static void ReceivePulse(int ability,Vector2 position,float radius)
         {
             // Remote input is limited to known indices and radii above 0 and up to 4.
-            if (ability>=0 && ability<207 && radius>0 && radius<=4) Pulse((Ability)ability,position,radius);
+            if (ability>=0 && ability<(int)Ability.Count && radius>0 && radius<=4) Pulse((Ability)ability,position,radius);
         }
 
         /// <summary>
@@ -766,7 +766,7 @@ namespace CyroTix
             if (!Combat.Active || point!=Plugin.Point || !Budget()) return;
             Player source=Combat.Find(sourceId),target=Combat.Find(targetId);
             // Unknown players or a pair that are not enemies produce no spore.
-            if (Combat.Enemy(source,target) && ability>=0 && ability<207) CreateSpore(origin,source,target,false,(Ability)ability);
+            if (Combat.Enemy(source,target) && ability>=0 && ability<(int)Ability.Count) CreateSpore(origin,source,target,false,(Ability)ability);
         }
 
         /// <summary>
