@@ -315,6 +315,8 @@ namespace CyroTix
             if (id == Ability.DarkKing && action != AbilityAction.Hero) return DarkRemaining(action);
             if (id == Ability.HorusAscended && action == AbilityAction.Absolute)
                 return Mathf.Max(0f, ascensionExtraReady - Now);
+            // The ultimate runs on its charge, which Availability checks, and has no timer.
+            if (action == AbilityAction.Ultimate) return 0f;
             if (action == AbilityAction.Primary) return MainSummons(id) ? AllyRemaining(id) : Cooldown(id);
             if (SignatureOn(id, action)) return Mathf.Max(0f, signatureReady[(int)id] - Now);
             if (action == AbilityAction.Special) return Mathf.Max(0f, specialReady[(int)id] - Now);

@@ -53,6 +53,8 @@ public class JobTests
         Game.Run("start", "pick 0 Yarrick", "frames 5", "press Q", "frames 30");
         Assert.Equal(3, PlayerManager.instance.players.Count(p => p));
         Assert.Contains(Game.Run("gui"), line => line.Contains("Компаньоны 1/4"));
+        Game.Run("press E", "frames 5");
+        Assert.Equal(0f, players[0].GetComponent<CombatState>().ActionRemaining(Ability.Yarrick, AbilityAction.Ultimate));
         Game.Run("end", "frames 5");
         Assert.Equal(2, PlayerManager.instance.players.Count(p => p && p.data.isPlaying));
     }
